@@ -7,7 +7,7 @@ namespace App.Diagnostics
         internal const string StylesheetFileName = "style.xslt", InvoiceFileName = "invoice.xml",
             HtmlFileName = "invoice.html", LocalStylesheetFileName = "local-stylesheet-folder.txt",
             ErrorFileName = "error.txt", DiagnosticFileName = "diagnostic.xml";
-        internal static void WriteDiagnostic(string path, Style stage, int line, int column,
+        internal static void WriteDiagnostic(string path, XsltStage stage, int line, int column,
             bool editor, string file)
         {
             new XElement("diagnostic",

@@ -68,7 +68,7 @@ namespace App.Invoicing
         }
 
         private static bool IsBefore(XElement reference, XElement candidate) =>
-            XNode.DocumentOrderComparer.Compare(candidate, reference) < 0
+            XNode.DocumentOrderComparer.Compare(reference, candidate) < 0
             && !reference.Ancestors().Contains(candidate);
     }
 }

@@ -28,7 +28,7 @@ namespace App.Invoicing
         private CancellationTokenSource? TestCancellation;
         private bool ClosePending;
         private string? SelectedXmlPath;
-        private ConversionResult? SelectedResult;
+        private XsltError? SelectedResult;
         internal BatchTestForm(
             string sourceName,
             string sourceLabel,
@@ -71,11 +71,11 @@ namespace App.Invoicing
             };
             layout.Controls.Add(source, 0, 0);
 
-            AddButton = TemplateEditorForm.CommandButton("XML ekle…", AddButton_Click, false);
-            RemoveButton = TemplateEditorForm.CommandButton("Seçileni çıkar", RemoveButton_Click, false);
-            StartButton = TemplateEditorForm.CommandButton("Testi başlat", StartButton_Click, true);
+            AddButton = TemplateEditorForm.CreateButton("XML ekle…", AddButton_Click, false);
+            RemoveButton = TemplateEditorForm.CreateButton("Seçileni çıkar", RemoveButton_Click, false);
+            StartButton = TemplateEditorForm.CreateButton("Testi başlat", StartButton_Click, true);
             StartButton.Name = "StartBatchTest";
-            StopButton = TemplateEditorForm.CommandButton("Durdur", StopButton_Click, false);
+            StopButton = TemplateEditorForm.CreateButton("Durdur", StopButton_Click, false);
             StopButton.Name = "StopBatchTest";
             layout.Controls.Add(ButtonRow(AddButton, RemoveButton, StartButton, StopButton), 0, 1);
             layout.Controls.Add(SummaryLabel = new Label { Name = "BatchTestSummary", AutoSize = true, UseMnemonic = false, Margin = new Padding(3, 5, 3, 8) }, 0, 2);
@@ -108,11 +108,11 @@ namespace App.Invoicing
             };
             layout.Controls.Add(ResultText, 0, 4);
 
-            PreviewButton = TemplateEditorForm.CommandButton("Belgeyi önizle", (_, _) => CloseWith(DialogResult.OK), false);
+            PreviewButton = TemplateEditorForm.CreateButton("Belgeyi önizle", (_, _) => CloseWith(DialogResult.OK), false);
             PreviewButton.Name = "PreviewBatchDocument";
-            ProblemButton = TemplateEditorForm.CommandButton("Hata panelinde aç", (_, _) => CloseWith(DialogResult.Retry), false);
+            ProblemButton = TemplateEditorForm.CreateButton("Hata panelinde aç", (_, _) => CloseWith(DialogResult.Retry), false);
             ProblemButton.Name = "OpenBatchProblem";
-            var closeButton = TemplateEditorForm.CommandButton("Kapat", (_, _) => Close(), false);
+            var closeButton = TemplateEditorForm.CreateButton("Kapat", (_, _) => Close(), false);
             CancelButton = closeButton;
             layout.Controls.Add(ButtonRow(PreviewButton, ProblemButton, closeButton), 0, 5);
 
@@ -121,7 +121,7 @@ namespace App.Invoicing
             UpdateControls();
         }
         internal string? GetLastMessage() => SelectedXmlPath;
-        internal ConversionResult? GetSelectedResult() => SelectedResult;
+        internal XsltError? GetSelectedResult() => SelectedResult;
         private static Control ButtonRow(params Button[] buttons)
         {
             var row = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = false };
@@ -200,7 +200,7 @@ namespace App.Invoicing
                     }
                     else
                     {
-                        failure++; SetRow(row, "Hata", state.GetResult()!.Summary);
+                        failure++; SetRow(row, "Hata", state.GetResult()!.Message);
                     }
                     currentRow = null;
                     if (row.Selected) UpdateControls();
@@ -219,10 +219,10 @@ namespace App.Invoicing
                 if (currentRow is not null)
                 {
                     var state = RowState(currentRow);
-                    state.SetResult(ConversionResult.FromTestException(exception, DocumentFormat.Template, false, null, null));
+                    state.SetResult(XsltError.FromException(exception, XsltStage.Transform, false, null, null));
                     state.SetCompleted(true);
                     failure++;
-                    SetRow(currentRow, "Hata", state.GetResult()!.Summary);
+                    SetRow(currentRow, "Hata", state.GetResult()!.Message);
                 }
             }
             finally
@@ -274,8 +274,8 @@ namespace App.Invoicing
             PreviewButton.Enabled = idle && state?.IsCompleted() == true && state.GetResult() is null;
             ProblemButton.Enabled = idle && state?.GetResult() is not null;
             var result = state?.GetResult();
-            string displaySourceName = result?.Kind == DocumentFormat.Conversion ? Path.GetFileName(state!.GetFilePath()) : SourceName;
-            ResultText.Text = result is null ? "" : result.Heading(displaySourceName) + Environment.NewLine + result.StatusSummary + Environment.NewLine + result.Summary;
+            string displaySourceName = result?.Stage == XsltStage.DocumentXml ? Path.GetFileName(state!.GetFilePath()) : SourceName;
+            ResultText.Text = result is null ? "" : result.FormatMessage(displaySourceName) + Environment.NewLine + result.StageDescription + Environment.NewLine + result.Message;
         }
         private IEnumerable<DataGridViewRow> Rows() => DocumentGrid.Rows.Cast<DataGridViewRow>();
         private BatchTestItem? SelectedState() => DocumentGrid.SelectedRows.Count == 1 ? RowState(DocumentGrid.SelectedRows[0]) : null;
@@ -290,13 +290,13 @@ namespace App.Invoicing
         {
             private readonly string FilePath;
             private bool Completed;
-            private ConversionResult? Result;
+            private XsltError? Result;
             internal BatchTestItem(string path) { FilePath = path; }
             internal string GetFilePath() => FilePath;
             internal bool IsCompleted() => Completed;
             internal void SetCompleted(bool value) { Completed = value; }
-            internal ConversionResult? GetResult() => Result;
-            internal void SetResult(ConversionResult? value) { Result = value; }
+            internal XsltError? GetResult() => Result;
+            internal void SetResult(XsltError? value) { Result = value; }
         }
     }
 

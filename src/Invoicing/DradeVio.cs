@@ -83,7 +83,7 @@ namespace App.Invoicing
 			{
 				if (HasSelect)
 				{
-					return ImageLoader.a(SelectValue);
+					return ImageLoader.IsDataUri(SelectValue);
 				}
 				return true;
 			}
@@ -161,7 +161,7 @@ namespace App.Invoicing
 			value = value ?? "";
 			if (value.Length > 0)
 			{
-				Image image = ImageLoader.a(value, "");
+				Image image = ImageLoader.LoadPreview(value, "");
 				try
 				{
 					if (image == null)

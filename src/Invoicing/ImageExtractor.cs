@@ -62,7 +62,7 @@ namespace App.Invoicing
 
                 if (logo != null)
                 {
-                    AddDistinct(images, EmbeddedImage.FromDataUri(resource.Name(), logo.GetLogo().GetDataUri()));
+                    AddDistinct(images, EmbeddedImage.FromDataUri(resource.Name(), logo.GetSource()));
                     continue;
                 }
 
@@ -77,7 +77,7 @@ namespace App.Invoicing
 
         internal static EmbeddedImage ResolveLogo(XDocument document, String name)
         {
-            return EmbeddedImage.FromDataUri(name, FindLogo(document)?.GetLogo().GetDataUri());
+            return EmbeddedImage.FromDataUri(name, FindLogo(document)?.GetSource());
         }
 
         private static ImageLoader FindLogo(XDocument document)
@@ -92,7 +92,7 @@ namespace App.Invoicing
             return element.Name.Namespace != XmlDocuments.XslNamespace && element.Name.LocalName == "img" && !IsIgnoredImage(element);
         }
 
-        private static Boolean IsIgnoredImage(XElement element)
+        internal static Boolean IsIgnoredImage(XElement element)
         {
             if (element.AncestorsAndSelf().Any(ancestor =>
                 ((String)ancestor.Attribute("class") ?? "").Split(new char[0], StringSplitOptions.RemoveEmptyEntries)

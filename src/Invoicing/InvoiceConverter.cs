@@ -10,9 +10,9 @@ namespace App.Invoicing
 {
     internal static class InvoiceConverter
     {
-        internal static async Task<ConversionResult> ConvertAsync(byte[] templateBytes, string documentXml, string expectedType, string parameter, CancellationToken cancellation)
+        internal static async Task<XsltError> ConvertAsync(byte[] templateBytes, string documentXml, string expectedType, string parameter, CancellationToken cancellation)
         {
-            var stage = DocumentFormat.Input;
+            var stage = XsltStage.DocumentXml;
             try
             {
                 byte[] document = await Task.Run(() =>
@@ -23,7 +23,7 @@ namespace App.Invoicing
                     return bytes;
                 }, cancellation).ConfigureAwait(false);
 
-                stage = DocumentFormat.Transform;
+                stage = XsltStage.Transform;
                 byte[] output = await XsltTransformer.TransformAsync(templateBytes, document, parameter, cancellation).ConfigureAwait(false);
                 cancellation.ThrowIfCancellationRequested();
 
@@ -44,7 +44,7 @@ namespace App.Invoicing
             {
                 cancellation.ThrowIfCancellationRequested();
                 EditorLog.WriteLog("", error);
-                return ConversionResult.FromError(error, stage, false, null, null);
+                return XsltError.FromException(error, stage, false, null, null);
             }
         }
     }

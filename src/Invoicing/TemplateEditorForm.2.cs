@@ -35,7 +35,7 @@ internal sealed partial class TemplateEditorForm
             if (PathComparer.IsSamePath(document.GetFilePath(), target)) throw new InvalidOperationException("Kaynak dosyayı korumak için farklı bir ad seçin.");
             ApplyPendingChanges(); byte[] existing = File.Exists(target) ? XmlDocuments.ReadFileBytes(target) : null;
             string overwriteWarning = existing == null ? "" : "\n\nSeçilen çıktı dosyasının üzerine yazılacak.";
-            if (!Confirm("XSLT kaydet", TemplateSaver.DescribeSave(document) + overwriteWarning, "Doğrula ve kaydet")) return;
+            if (!Confirm("XSLT kaydet", TemplateSaver.ParameterHint(document) + overwriteWarning, "Doğrula ve kaydet")) return;
             busy = true; SetControlsEnabled(false); SetStatus("");
             await saver.SaveAsync(document, target, documentXml, existing, GetLocalLinkFolder());
             savePath = target; document.MarkSaved(); ClearProblem(); SetStatus("XSLT kaydedildi · " + Path.GetFileName(target));
@@ -44,8 +44,8 @@ internal sealed partial class TemplateEditorForm
         {
             if (!HasCodeDraft)
             {
-                XsltDiagnostic problem = XsltDiagnostic.Create(ex, DiagnosticStage.Save);
-                ShowProblem(problem, "Kaydetme doğrulaması", problem.Stage == DiagnosticStage.Document ? documentLabel.Text : document.GetFileName(), document.GetCurrentBytes());
+                XsltError problem = XsltError.FromException(ex, XsltStage.Save);
+                ShowProblem(problem, "Kaydetme doğrulaması", problem.Stage == XsltStage.DocumentXml ? documentLabel.Text : document.GetFileName(), document.GetCurrentBytes());
             }
             ShowError(ex);
         }

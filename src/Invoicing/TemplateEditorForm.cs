@@ -58,7 +58,7 @@ internal sealed partial class TemplateEditorForm : Form
     private readonly Label profileMessage = CreateLabel(""), problemTitle = CreateLabel(""), problemLocation = CreateLabel("");
     private readonly TabPage problemsTab = new TabPage("XSLT Hataları");
     private readonly TextBox problemText = new TextBox { Name="XsltProblemText",Dock=DockStyle.Fill,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Color.White,ForeColor=InkColor };
-    private XsltDiagnostic diagnostic;
+    private XsltError diagnostic;
     private int diagnosticVersion;
     private byte[] diagnosticBytes;
     private bool diagnosticFromDraft;
@@ -192,7 +192,7 @@ internal sealed partial class TemplateEditorForm : Form
         try { document.LoadFromText(codeEditor.Text); }
         catch(Exception ex) when (ex is XmlException || ex is InvalidDataException || ex is ArgumentException)
         {
-            XsltDiagnostic problem=XsltDiagnostic.Create(ex,DiagnosticStage.Template,true);
+            XsltError problem=XsltError.FromException(ex,XsltStage.XmlStructure,true);
             documentTabs.SelectedTab=codeTab; ShowProblem(problem,"Kod taslağı",document.GetFileName(),null,true); SelectProblemLine(problem); ShowCodeError(ex); throw;
         }
         ClearProblem();
@@ -279,7 +279,7 @@ internal sealed partial class TemplateEditorForm : Form
         TemplateDocument opened;
         try { opened = TemplateDocument.FromFile(path); }
         catch (Exception ex) when (ex is XmlException || ex is InvalidDataException || ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException)
-        { ShowProblem(XsltDiagnostic.Create(ex,DiagnosticStage.Template),"Şablon açma",Path.GetFileName(path),null); throw; }
+        { ShowProblem(XsltError.FromException(ex,XsltStage.XmlStructure),"Şablon açma",Path.GetFileName(path),null); throw; }
         ShowDocument(opened);
         recentFiles.Add(path);
         LoadRecentTemplates();
@@ -328,7 +328,7 @@ internal sealed partial class TemplateEditorForm : Form
         byte[] xml; string kind;
         try { xml=DocumentKind.LoadDocumentBytes(path,out kind); }
         catch (Exception ex) when (ex is XmlException || ex is InvalidDataException || ex is IOException || ex is UnauthorizedAccessException)
-        { ShowProblem(XsltDiagnostic.Create(ex,DiagnosticStage.Document),"Belge açma",Path.GetFileName(path),null); throw; }
+        { ShowProblem(XsltError.FromException(ex,XsltStage.DocumentXml),"Belge açma",Path.GetFileName(path),null); throw; }
         TemplateDocument replacement=null; string currentKind=GetDocumentKind(document);
         if(currentKind!=null && currentKind!=kind)
         {
@@ -359,10 +359,10 @@ internal sealed partial class TemplateEditorForm : Form
             if (result == DialogResult.Retry)
             {
                 string name = Path.GetFileName(dialog.GetLastMessage());
-                string location = dialog.GetSelectedResult().Stage == DiagnosticStage.Document ? name : document.GetFileName();
+                string location = dialog.GetSelectedResult().Stage == XsltStage.DocumentXml ? name : document.GetFileName();
                 ShowProblem(dialog.GetSelectedResult(), "Toplu test · " + name, location, xslt, false);
                 documentTabs.SelectedTab = problemsTab;
-                SetStatus(dialog.GetSelectedResult().Details, true);
+                SetStatus(dialog.GetSelectedResult().Message, true);
             }
         }
     });
@@ -415,8 +415,8 @@ internal sealed partial class TemplateEditorForm : Form
                         ShowError(ex);
                         if(!transformed && !HasCodeDraft && version==diagnosticVersion)
                         {
-                            XsltDiagnostic problem=XsltDiagnostic.Create(ex,DiagnosticStage.Preview);
-                            ShowProblem(problem,"Önizleme",problem.Stage==DiagnosticStage.Document?documentLabel.Text:current.GetFileName(),xslt,false);
+                            XsltError problem=XsltError.FromException(ex,XsltStage.Transform);
+                            ShowProblem(problem,"Önizleme",problem.Stage==XsltStage.DocumentXml?documentLabel.Text:current.GetFileName(),xslt,false);
                         }
                         if (current.GetHasManualEdits() && !original && !HasCodeDraft) ShowCodeError(ex);
                         previewMessage.Text = XsltTransformer.DescribeError(ex);
@@ -613,7 +613,7 @@ internal sealed partial class TemplateEditorForm : Form
         byte[] xml = XmlDocuments.ReadFileBytes(path);
         XDocument parsed=XmlDocuments.LoadXmlBytes(xml);
         string kind = DocumentKind.DetectDocumentKind(parsed);
-        XsltResource selected = ChooseEmbeddedXslt(EmbeddedXsltReader.ReadAll(parsed,path,out int failed),failed);
+        XsltResource selected = ChooseEmbeddedXslt(EmbeddedXslt.ReadResources(parsed,path,out int failed),failed);
         if(selected==null) return;
         TemplateDocument opened=TemplateDocument.FromSource(selected);
         EmbeddedImage logo=ImageExtractor.ResolveLogo(opened.GetCurrentDocument(),opened.GetFileName());
@@ -632,10 +632,10 @@ internal sealed partial class TemplateEditorForm : Form
     {
         string path = ChooseXml("Gömülü XSLT için belge XML'ini seç");
         if (path == null) return;
-        XsltResource selected = ChooseEmbeddedXslt(EmbeddedXsltReader.ReadAll(path, out int failed), failed);
+        XsltResource selected = ChooseEmbeddedXslt(EmbeddedXslt.ReadResources(XmlDocuments.LoadXmlBytes(XmlDocuments.ReadFileBytes(path)), path, out int failed), failed);
         if (selected == null) return;
-        using (SaveFileDialog dialog = new SaveFileDialog { Title = "Gömülü XSLT'yi kaydet", FileName = selected.Name, Filter = "XSLT şablonu (*.xslt)|*.xslt|XSL şablonu (*.xsl)|*.xsl",
-            FilterIndex = selected.Name.EndsWith(".xsl", StringComparison.OrdinalIgnoreCase) ? 2 : 1, AddExtension = true, CheckPathExists = true, OverwritePrompt = false })
+        using (SaveFileDialog dialog = new SaveFileDialog { Title = "Gömülü XSLT'yi kaydet", FileName = selected.Name(), Filter = "XSLT şablonu (*.xslt)|*.xslt|XSL şablonu (*.xsl)|*.xsl",
+            FilterIndex = selected.Name().EndsWith(".xsl", StringComparison.OrdinalIgnoreCase) ? 2 : 1, AddExtension = true, CheckPathExists = true, OverwritePrompt = false })
         {
             if (dialog.ShowDialog(this) != DialogResult.OK) return;
             string target = TemplateSaver.ValidateOutputPath(path, dialog.FileName);
@@ -654,9 +654,9 @@ internal sealed partial class TemplateEditorForm : Form
         if (images.Length == 0) throw new InvalidDataException("Seçilen XML'de kaydedilebilir bir firma logosu bulunamadı.");
         EmbeddedImage selected = ChooseImage(images, "Kaydet…", "Firma logosunu seç");
         if (selected == null) return;
-        string filter = selected.Extension == ".png" ? "PNG görseli (*.png)|*.png" : selected.Extension == ".gif" ? "GIF görseli (*.gif)|*.gif" : "JPEG görseli (*.jpg;*.jpeg)|*.jpg;*.jpeg";
-        using SaveFileDialog dialog = new SaveFileDialog { Title = "Firma logosunu kaydet", FileName = Path.GetFileNameWithoutExtension(path) + "-logo" + selected.Extension,
-            Filter = filter, DefaultExt = selected.Extension.TrimStart('.'), AddExtension = true, CheckPathExists = true, OverwritePrompt = false };
+        string filter = selected.Extension() == ".png" ? "PNG görseli (*.png)|*.png" : selected.Extension() == ".gif" ? "GIF görseli (*.gif)|*.gif" : "JPEG görseli (*.jpg;*.jpeg)|*.jpg;*.jpeg";
+        using SaveFileDialog dialog = new SaveFileDialog { Title = "Firma logosunu kaydet", FileName = Path.GetFileNameWithoutExtension(path) + "-logo" + selected.Extension(),
+            Filter = filter, DefaultExt = selected.Extension().TrimStart('.'), AddExtension = true, CheckPathExists = true, OverwritePrompt = false };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         string target = dialog.FileName;
         byte[] existing = File.Exists(target) ? XmlDocuments.ReadFileBytes(target) : null;
@@ -906,12 +906,12 @@ internal sealed partial class TemplateEditorForm : Form
         Clipboard.SetText(string.Join(Environment.NewLine,new[]{problemTitle.Text,problemLocation.Text,problemText.Text}));
         SetStatus("Hata bilgisi kopyalandı.");
     }
-    private void ShowProblem(XsltDiagnostic problem,string source,string location,byte[] bytes=null,bool fromDraft=false)
+    private void ShowProblem(XsltError problem,string source,string location,byte[] bytes=null,bool fromDraft=false)
     {
         diagnosticVersion++;diagnostic=problem;diagnosticBytes=bytes;diagnosticFromDraft=fromDraft;
-        problemsTab.Text="XSLT Hataları (1)";problemTitle.Text=problem.Title;problemTitle.ForeColor=Color.Firebrick;
-        string portable=problem.FormatLocation(location);problemLocation.Text=string.IsNullOrEmpty(portable)?source:source+" · "+portable;
-        problemText.Text=problem.Details;goToProblemButton.Enabled=CanGoToProblem();copyProblemButton.Enabled=true;
+        problemsTab.Text="XSLT Hataları (1)";problemTitle.Text=problem.StageDescription;problemTitle.ForeColor=Color.Firebrick;
+        string portable=problem.FormatMessage(location);problemLocation.Text=string.IsNullOrEmpty(portable)?source:source+" · "+portable;
+        problemText.Text=problem.Message;goToProblemButton.Enabled=CanGoToProblem();copyProblemButton.Enabled=true;
         if(!fromDraft&&!HasCodeDraft && documentTabs.SelectedTab==previewTab) documentTabs.SelectedTab=problemsTab;
     }
     private void ClearProblem()
@@ -919,15 +919,15 @@ internal sealed partial class TemplateEditorForm : Form
         diagnosticVersion++;diagnostic=null;diagnosticBytes=null;diagnosticFromDraft=false;
         problemsTab.Text="XSLT Hataları";problemTitle.Text="Hata kaydı yok";problemTitle.ForeColor=InkColor;problemLocation.Text="";problemText.Clear();goToProblemButton.Enabled=copyProblemButton.Enabled=false;
     }
-    private bool CanGoToProblem()=>diagnostic?.HasLocation==true && (diagnosticFromDraft?HasCodeDraft:!HasCodeDraft && diagnosticBytes==document?.GetCurrentBytes());
+    private bool CanGoToProblem()=>diagnostic?.IsEditor==true && (diagnosticFromDraft?HasCodeDraft:!HasCodeDraft && diagnosticBytes==document?.GetCurrentBytes());
     private void GoToProblem()
     {
         if(!CanGoToProblem())return;
         documentTabs.SelectedTab=codeTab;EnsureCodeEditor();SelectProblemLine(diagnostic);
     }
-    private void SelectProblemLine(XsltDiagnostic problem)
+    private void SelectProblemLine(XsltError problem)
     {
-        if(codeEditor==null||!problem.HasLocation||problem.Line>codeEditor.Lines.Count)return;
+        if(codeEditor==null||!problem.IsEditor||problem.Line>codeEditor.Lines.Count)return;
         ScintillaNET.Line line=codeEditor.Lines[problem.Line-1];line.EnsureVisible();
         int column=Math.Max(0,problem.Column-1);codeEditor.GotoPosition(line.Position+Math.Min(column,line.EndPosition-line.Position));codeEditor.Focus();
     }
@@ -964,13 +964,13 @@ internal sealed partial class TemplateEditorForm : Form
     private void RefreshLogo()
     {
         pendingLogo=null;logoDirty=false;SetImage(logoPreview,null);
-        LogoSettings settings=LogoLocator.Find(document.GetCurrentDocument())?.ReadSettings();
-        bool chooseTarget=settings==null && LogoLocator.FindCandidates(document.GetCurrentDocument()).Length!=0;selectLogoTargetButton.Visible=chooseTarget;
+        LogoSettings settings=ImageLoader.Find(document.GetCurrentDocument())?.ReadSettings();
+        bool chooseTarget=settings==null && ImageLoader.FindCandidates(document.GetCurrentDocument()).Length!=0;selectLogoTargetButton.Visible=chooseTarget;
         logoMessage.Text=chooseTarget ? "Şablondaki görsellerden firma logosunu seçin." : settings==null ? "Şablonda düzenlenebilir bir firma logosu bulunamadı." : document.IsFromLibrary() && settings.ImageData==null ? "Firma logosunu seçip Uygula'yı seçin." : settings.Hidden ? "Logo kaldırıldı. Görseli geri getirmek için Varsayılan'ı seçin." : "Genişlik, yükseklik ve hizayı ayarlayıp Uygula'yı seçin.";
         if(settings!=null)
         {
             logoWidth.Value=Math.Min(logoWidth.Maximum,Math.Max(logoWidth.Minimum,settings.Width));logoHeight.Value=Math.Min(logoHeight.Maximum,Math.Max(logoHeight.Minimum,settings.Height));keepAspectCheck.Checked=settings.KeepAspectRatio;logoAlignment.SelectedIndex=settings.Alignment=="center"?1:settings.Alignment=="right"?2:0;
-            Run(() => SetImage(logoPreview, LogoLocator.LoadPreview(settings.ImageData,"Logo") ?? EmbeddedImage.FromDataUri("Firma logosu",settings.ImageData)?.ToBitmap()),logoMessage);
+            Run(() => SetImage(logoPreview, ImageLoader.LoadPreview(settings.ImageData,"Logo") ?? EmbeddedImage.FromDataUri("Firma logosu",settings.ImageData)?.ToBitmap()),logoMessage);
         }
         if(logoPreview.Image==null && embeddedLogo != null && settings?.Hidden != true) Run(() => { SetImage(logoPreview,embeddedLogo.ToBitmap()); pendingLogo=settings==null?null:embeddedLogo.ToDataUri(); logoMessage.Text=pendingLogo==null?"Gömülü firma logosu. Bu görsel Logo sekmesinde görüntülenebilir.":"Gömülü firma logosu. Şablona aktarmak için Uygula'yı seçin."; },logoMessage);
     }
@@ -999,7 +999,7 @@ internal sealed partial class TemplateEditorForm : Form
         try
         {
             columnList.Items.Clear();
-            foreach(ColumnVisibility.ColumnInfo column in columns) columnList.Items.Add(column,column.IsSelected);
+            foreach(ColumnVisibility.ColumnInfo column in columns) columnList.Items.Add(column,column.IsSelected());
             columnList.Height=Math.Max(1,Math.Min(6,columns.Length))*columnList.ItemHeight+6;
         }
         finally { columnList.EndUpdate(); columnList.ItemCheck+=OnColumnCheck; }
@@ -1014,7 +1014,7 @@ internal sealed partial class TemplateEditorForm : Form
         e.NewValue=e.CurrentValue;
         Run(() =>
         {
-            document.ApplyEdit(xml=>ColumnVisibility.SetColumnSelection(xml,column.Name,state==CheckState.Checked));
+            document.ApplyEdit(xml=>ColumnVisibility.SetColumnSelection(xml,column.Name(),state==CheckState.Checked));
             e.NewValue=state;
             columnMessage.Text="Sütun görünümü uygulandı.";
             UpdateCommands(); if(originalCheck.Checked)originalCheck.Checked=false;else RequestPreview();
@@ -1023,30 +1023,30 @@ internal sealed partial class TemplateEditorForm : Form
     private void ResetColumns() => Run(() =>
     {
         ColumnVisibility.ColumnInfo[] source=ColumnVisibility.GetShowColumns(XmlDocuments.LoadXmlBytes(document.GetOriginalBytes()));
-        Dictionary<string,ColumnVisibility.ColumnInfo> current=ColumnVisibility.GetShowColumns(document.GetCurrentDocument()).ToDictionary(column=>column.Name,StringComparer.Ordinal);
-        ColumnVisibility.ColumnInfo[] restorable=source.Where(column=>current.ContainsKey(column.Name)).ToArray();
+        Dictionary<string,ColumnVisibility.ColumnInfo> current=ColumnVisibility.GetShowColumns(document.GetCurrentDocument()).ToDictionary(column=>column.Name(),StringComparer.Ordinal);
+        ColumnVisibility.ColumnInfo[] restorable=source.Where(column=>current.ContainsKey(column.Name())).ToArray();
         if(restorable.Length==0){columnMessage.Text="Kaynak şablonda geri yüklenecek sütun seçimi bulunamadı.";return;}
-        if(restorable.Any(column=>current[column.Name].IsSelected!=column.IsSelected)) document.ApplyEdit(xml=>ColumnVisibility.SetColumnSelections(xml,restorable));
+        if(restorable.Any(column=>current[column.Name()].IsSelected()!=column.IsSelected())) document.ApplyEdit(xml=>ColumnVisibility.SetColumnSelections(xml,restorable));
         RefreshColumns();columnMessage.Text="Şablonun sütun görünümü geri yüklendi.";UpdateCommands();if(originalCheck.Checked)originalCheck.Checked=false;else RequestPreview();
     },columnMessage);
     private void SelectLogoTarget() => Run(() =>
     {
-        (int Index, EmbeddedImage Image)[] candidates=LogoLocator.FindCandidates(document.GetCurrentDocument()).Select((candidate,index)=>(Index: index, Image: EmbeddedImage.FromDataUri("Şablondaki görsel " + (index + 1), candidate.ReadSettings().ImageData))).Where(candidate=>candidate.Image!=null).ToArray();
+        (int Index, EmbeddedImage Image)[] candidates=ImageLoader.FindCandidates(document.GetCurrentDocument()).Select((candidate,index)=>(Index: index, Image: EmbeddedImage.FromDataUri("Şablondaki görsel " + (index + 1), candidate.ReadSettings().ImageData))).Where(candidate=>candidate.Image!=null).ToArray();
         if(candidates.Length==0) throw new InvalidDataException("Şablondaki gömülü görseller okunamadı.");
         EmbeddedImage selected=ChooseImage(candidates.Select(candidate=>candidate.Image).ToArray(),"Firma logosu olarak seç","Firma logosunu seç");
         if(selected==null)return;
-        int target=candidates.Single(candidate=>ReferenceEquals(candidate.Image,selected)).Index;document.ApplyEdit(xml=>LogoLocator.FindCandidates(xml)[target].MarkAsLogo());RefreshCustomization(bankDirty,false);logoMessage.Text="Firma logosu alanı seçildi. Görseli değiştirebilir veya boyutunu ayarlayabilirsiniz.";RequestPreview();
+        int target=candidates.Single(candidate=>ReferenceEquals(candidate.Image,selected)).Index;document.ApplyEdit(xml=>ImageLoader.FindCandidates(xml)[target].MarkAsLogo());RefreshCustomization(bankDirty,false);logoMessage.Text="Firma logosu alanı seçildi. Görseli değiştirebilir veya boyutunu ayarlayabilirsiniz.";RequestPreview();
     },logoMessage);
     private void ChooseLogoFile()
     {
         using OpenFileDialog dialog=new OpenFileDialog{Title="Firma logosu seç",Filter="Logo dosyaları (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg",CheckFileExists=true};
-        if(dialog.ShowDialog(this)==DialogResult.OK)Run(()=>{string image=LogoLocator.ReadImageFile(dialog.FileName,"Logo");SetImage(logoPreview,LogoLocator.LoadPreview(image,"Logo"));pendingLogo=image;MarkLogoDirty();logoMessage.Text="Yeni logo seçildi. Şablona aktarmak için Uygula'yı seçin.";},logoMessage);
+        if(dialog.ShowDialog(this)==DialogResult.OK)Run(()=>{string image=ImageLoader.ReadImageFile(dialog.FileName,"Logo");SetImage(logoPreview,ImageLoader.LoadPreview(image,"Logo"));pendingLogo=image;MarkLogoDirty();logoMessage.Text="Yeni logo seçildi. Şablona aktarmak için Uygula'yı seçin.";},logoMessage);
     }
-    private void ApplyLogo(bool remove)=>Run(()=>{LogoSettings settings=ReadLogoSettings(remove);document.ApplyEdit(xml=>LogoLocator.Find(xml).ApplySettings(settings));pendingLogo=null;logoDirty=false;if(remove)SetImage(logoPreview,null);logoMessage.Text=remove ? "Logo kaldırıldı." : "Logo ayarları uygulandı.";UpdateCommands();RequestPreview();},logoMessage);
+    private void ApplyLogo(bool remove)=>Run(()=>{LogoSettings settings=ReadLogoSettings(remove);document.ApplyEdit(xml=>ImageLoader.Find(xml).Apply(settings));pendingLogo=null;logoDirty=false;if(remove)SetImage(logoPreview,null);logoMessage.Text=remove ? "Logo kaldırıldı." : "Logo ayarları uygulandı.";UpdateCommands();RequestPreview();},logoMessage);
     private LogoSettings ReadLogoSettings(bool hidden)=>new LogoSettings{ImageData=pendingLogo,Width=decimal.ToInt32(logoWidth.Value),Height=decimal.ToInt32(logoHeight.Value),KeepAspectRatio=keepAspectCheck.Checked,Alignment=new[]{"left","center","right"}[Math.Max(0,logoAlignment.SelectedIndex)],Hidden=hidden};
     private void RestoreLogo()
     {
-        Run(() => { XDocument source=XmlDocuments.LoadXmlBytes(document.GetOriginalBytes()); document.ApplyEdit(xml => LogoLocator.Find(xml).RestoreFrom(source)); RefreshCustomization(bankDirty,false); logoMessage.Text="Kaynak logo ve yerleşim geri yüklendi."; RequestPreview(); }, logoMessage);
+        Run(() => { XDocument source=XmlDocuments.LoadXmlBytes(document.GetOriginalBytes()); document.ApplyEdit(xml => ImageLoader.Find(xml).RestoreFrom(source)); RefreshCustomization(bankDirty,false); logoMessage.Text="Kaynak logo ve yerleşim geri yüklendi."; RequestPreview(); }, logoMessage);
     }
     private void RefreshSignature()
     {
@@ -1054,12 +1054,12 @@ internal sealed partial class TemplateEditorForm : Form
         if(stamp==null){sideTabs.TabPages.Remove(signatureTab);return;}
         if(!sideTabs.TabPages.Contains(signatureTab))sideTabs.TabPages.Insert(1,signatureTab);
         removeSignatureButton.Enabled=stamp.HasSelect;signatureMessage.Text=stamp.HasSelect?(stamp.HasVisualsAncestor?"Görsel GİB logosu ile karekod arasında yer alır.":"Görsel şablonun kaşe-imza alanında yer alır."):"Kaşe-imza görseli eklenmedi.";
-        if(stamp.HasSelect)Run(()=>SetImage(signaturePreview,LogoLocator.LoadPreview(stamp.SelectValue,"Kaşe-imza görseli")),signatureMessage);
+        if(stamp.HasSelect)Run(()=>SetImage(signaturePreview,ImageLoader.LoadPreview(stamp.SelectValue,"Kaşe-imza görseli")),signatureMessage);
     }
     private void ChooseSignatureFile()
     {
         using OpenFileDialog dialog=new OpenFileDialog{Title="Kaşe-imza görseli seç",Filter="Görsel dosyaları (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg",CheckFileExists=true};
-        if(dialog.ShowDialog(this)==DialogResult.OK)Run(()=>SetSignature(LogoLocator.ReadImageFile(dialog.FileName,"Kaşe-imza görseli")),signatureMessage);
+        if(dialog.ShowDialog(this)==DialogResult.OK)Run(()=>SetSignature(ImageLoader.ReadImageFile(dialog.FileName,"Kaşe-imza görseli")),signatureMessage);
     }
     private void SetSignature(string image)=>Run(()=>{document.ApplyEdit(xml=>ArchiveStampImage.Detect(xml).SetImage(image));RefreshSignature();UpdateCommands();RequestPreview();},signatureMessage);
     private void UpdateBankSource()
@@ -1093,7 +1093,7 @@ internal sealed partial class TemplateEditorForm : Form
     },bankMessage);
     private void InsertBankTable(int? imageIndex)
     {
-        document.ApplyEdit(xml=>BankStyling.InsertBankTable(xml,imageIndex));RefreshCustomization(false,true);
+        document.ApplyEdit(xml=>BankStyling.InsertInto(xml,imageIndex));RefreshCustomization(false,true);
         bankMessage.Text=imageIndex.HasValue ? "Banka görselinin yerine XML’den okunan hesap tablosu eklendi." : "XML’den okunan banka tablosu eklendi. Hesap bilgisi yoksa tablo gizlenir.";
         if(originalCheck.Checked) originalCheck.Checked=false;else RequestPreview();
     }
@@ -1114,10 +1114,10 @@ internal sealed partial class TemplateEditorForm : Form
     private void ApplyPendingChanges()
     {
         bankGrid.EndEdit(); if(!logoDirty&&!bankDirty)return;
-        bool hideLogo=(LogoLocator.Find(document.GetCurrentDocument())?.ReadSettings().Hidden ?? false) && pendingLogo==null;
+        bool hideLogo=(ImageLoader.Find(document.GetCurrentDocument())?.ReadSettings().Hidden ?? false) && pendingLogo==null;
         LogoSettings logo=logoDirty ? ReadLogoSettings(hideLogo) : null;
         AccountGroup bank=bankDirty ? ReadBankSettings() : null;
-        document.ApplyEdit(xml=> { if(logo!=null)LogoLocator.Find(xml).ApplySettings(logo); if(bank!=null)BankSection.FindBankSection(xml).ApplyBankSection(bank); });
+        document.ApplyEdit(xml=> { if(logo!=null)ImageLoader.Find(xml).Apply(logo); if(bank!=null)BankSection.FindBankSection(xml).ApplyBankSection(bank); });
         RefreshCustomization(false,false);RequestPreview();
     }
     private static object[] ToRow(BankAccount account)=>new object[]{account.BankName,account.Branch,account.Iban,account.AccountNumber,account.Currency,account.Swift,account.Description};

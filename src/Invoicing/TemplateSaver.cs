@@ -62,7 +62,7 @@ namespace App.Invoicing
 
         static void RejectSourcePath(string sourcePath, string path)
         {
-            if (SourceTarget.Conflicts(sourcePath, path))
+            if (PathComparer.IsSamePath(sourcePath, path))
                 throw new InvalidOperationException("Kaynak dosyanın üzerine kaydedilemez. Yeni bir ad seçin.");
         }
 
@@ -90,7 +90,7 @@ namespace App.Invoicing
 
         static void Write(string temporary, string sourcePath, string path, byte[] baseline)
         {
-            if (SourceTarget.Conflicts(sourcePath, path))
+            if (PathComparer.IsSamePath(sourcePath, path))
                 throw new IOException("Çıktı yolu kaynak dosyaya yönleniyor.");
             bool exists = File.Exists(path);
             if (exists != (baseline != null)

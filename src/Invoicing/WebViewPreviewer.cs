@@ -143,12 +143,12 @@ namespace App.Invoicing
             string path = Path.Combine(workspace.GetPath(), Guid.NewGuid().ToString("N") + ".html");
             string meta = "<meta charset=\"utf-8\"><meta http-equiv=\"Content-Security-Policy\" content=\""
                 + BuildContentSecurityPolicy(true, null) + "\">";
-            string content = XsltTransformer.Utf8.GetString(html);
+            string content = XsltTransformer.OutputEncoding.GetString(html);
             int head = content.IndexOf("<head>", StringComparison.OrdinalIgnoreCase);
             if (head < 0)
                 throw new InvalidDataException(
                     "Güvenli tarayıcı önizlemesi için HTML başlığı bulunamadı.");
-            File.WriteAllText(path, content.Insert(head + "<head>".Length, meta), XsltTransformer.Utf8);
+            File.WriteAllText(path, content.Insert(head + "<head>".Length, meta), XsltTransformer.OutputEncoding);
             var startInfo = new ProcessStartInfo(path) { UseShellExecute = true };
             using (Process.Start(startInfo)) { }
         }
@@ -300,7 +300,7 @@ namespace App.Invoicing
             settings.ShouldPrintHeaderAndFooter = false;
             string key = "'exsltPrint" + Guid.NewGuid().ToString("N") + "'";
             string paper = layout.PaperName + (layout.IsLandscape ? " landscape" : " portrait");
-            string margin = layout.FormatMargins();
+            string margin = layout.FormatMargins;
             bool failed = false;
             try
             {

@@ -92,7 +92,7 @@ internal sealed class TemplateDocument
 	}
 	internal static TemplateDocument FromTemplate(InvoiceTemplate selected)
 	{
-		if (!LicenseManager.A(selected.GetFolderName())) throw new InvalidOperationException("Bu şablon lisans kapsamında değil.");
+		if (!LicenseManager.IsLicensed(selected.GetFolderName())) throw new InvalidOperationException("Bu şablon lisans kapsamında değil.");
 		return new TemplateDocument(TemplateCatalog.ReadResourceBytes(selected.GetId() + ".xslt"), selected.GetDisplayName(), null, selected);
 	}
 	internal static TemplateDocument FromEditableCopy(InvoiceTemplate template) => new TemplateDocument(InvoiceBrandingXslt.BuildBrandedXslt(template), template.GetDisplayName() + " · Düzenlenebilir kopya", null, template) { savedBytes = null };
@@ -124,12 +124,12 @@ internal sealed class TemplateDocument
     internal void MarkSaved() => savedBytes = currentBytes;
     internal string DescribeChanges()
 	{ XDocument original = XmlDocuments.LoadXmlBytes(sourceBytes); var changes = new List<string>(); if (autoSaved && !currentBytes.SequenceEqual(sourceBytes)) changes.Add("XSLT kodunda elle yapılan düzenlemeler");
-		if (!XNode.DeepEquals(ImageLoader.A(original)?.B(), ImageLoader.A(document)?.B())) changes.Add("Logo ve yerleşim");
+		if (!XNode.DeepEquals(ImageLoader.Find(original)?.GetElement(), ImageLoader.Find(document)?.GetElement())) changes.Add("Logo ve yerleşim");
 		ArchiveStampImage old = ArchiveStampImage.Detect(original), now = ArchiveStampImage.Detect(document);
 		// The stamp position is compared only when the image selection is unchanged and a
 		// selection exists. A changed image already covers the move.
-		if ((old?.SelectValue() ?? "") != (now?.SelectValue() ?? "")) changes.Add("Kaşe-imza görseli"); else if (now?.HasSelect() == true && old?.HasVisualsAncestor() != now.HasVisualsAncestor()) changes.Add("Kaşe-imza konumu");
-		if (!XNode.DeepEquals(BankSection.FindBankSection(original)?.BuildBankElement(), BankSection.FindBankSection(document)?.BuildBankElement())) changes.Add("Banka kaynağı ve hesaplar");
+		if ((old?.SelectValue ?? "") != (now?.SelectValue ?? "")) changes.Add("Kaşe-imza görseli"); else if (now?.HasSelect == true && old?.HasVisualsAncestor != now.HasVisualsAncestor) changes.Add("Kaşe-imza konumu");
+		if (!XNode.DeepEquals(BankSection.FindBankSection(original)?.BuildBankElement, BankSection.FindBankSection(document)?.BuildBankElement)) changes.Add("Banka kaynağı ve hesaplar");
 		if (!XNode.DeepEquals(ThemeStyler.FindPaletteElement(original), ThemeStyler.FindPaletteElement(document))) changes.Add("Renk paleti"); if (FontFamilyStyle.GetFontFamily(original) != FontFamilyStyle.GetFontFamily(document)) changes.Add("Yazı tipi");
 		// Columns are compared by name and selection in order, so a reordered column list counts
 		// as a change.
@@ -159,7 +159,7 @@ internal sealed class StylesheetInfo
     internal string[] GetExternalReferences() => externalReferences;
     private readonly string[] externalReferences;
 	internal StylesheetInfo(XDocument document)
-	{ XElement root = document.Root ?? throw new InvalidDataException("XSLT kök öğesi bulunamadı."); if (root.Name != XmlDocuments.XslNamespace + "stylesheet" && root.Name != XmlDocuments.XslNamespace + "transform") throw new InvalidDataException("xsl:stylesheet veya xsl:transform bekleniyor."); version = (String)root.Attribute("version") ?? "belirtilmedi"; hasIncludes = root.Elements(XmlDocuments.XslNamespace + "include").Any() || root.Elements(XmlDocuments.XslNamespace + "import").Any(); hasLogo = ImageLoader.A(document) != null; ArchiveStampImage documentStamp = ArchiveStampImage.Detect(document); hasStamp = documentStamp != null; hasBankInfo = BankSection.FindBankSection(document) != null; hasColorPalette = ThemeStyler.FindPaletteElement(document) != null; hasCustomFont = FontFamilyStyle.HasFontFamily(document); hasColumnSet = ColumnVisibility.GetShowColumns(document).Length > 0; hasInlineScript = document.Descendants(XName.Get("script", "urn:schemas-microsoft-com:xslt")).Any(); externalReferences = ReferencedFiles(document, documentStamp).Distinct(StringComparer.Ordinal).ToArray(); }
+	{ XElement root = document.Root ?? throw new InvalidDataException("XSLT kök öğesi bulunamadı."); if (root.Name != XmlDocuments.XslNamespace + "stylesheet" && root.Name != XmlDocuments.XslNamespace + "transform") throw new InvalidDataException("xsl:stylesheet veya xsl:transform bekleniyor."); version = (String)root.Attribute("version") ?? "belirtilmedi"; hasIncludes = root.Elements(XmlDocuments.XslNamespace + "include").Any() || root.Elements(XmlDocuments.XslNamespace + "import").Any(); hasLogo = ImageLoader.Find(document) != null; ArchiveStampImage documentStamp = ArchiveStampImage.Detect(document); hasStamp = documentStamp != null; hasBankInfo = BankSection.FindBankSection(document) != null; hasColorPalette = ThemeStyler.FindPaletteElement(document) != null; hasCustomFont = FontFamilyStyle.HasFontFamily(document); hasColumnSet = ColumnVisibility.GetShowColumns(document).Length > 0; hasInlineScript = document.Descendants(XName.Get("script", "urn:schemas-microsoft-com:xslt")).Any(); externalReferences = ReferencedFiles(document, documentStamp).Distinct(StringComparer.Ordinal).ToArray(); }
 	private static IEnumerable<String> ReferencedFiles(XDocument document, ArchiveStampImage documentStamp)
 	{
 		foreach (XElement element in document.Descendants())

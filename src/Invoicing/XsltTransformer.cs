@@ -58,7 +58,7 @@ namespace App.Invoicing
                             string diagnostic = Path.Combine(workingDirectory.GetPath(), "diagnostic.xml");
                             if (File.Exists(diagnostic))
                             {
-                                try { Diagnostic.Read(diagnostic, error.Message).Attach(error); }
+                                try { XsltError.FromXml(diagnostic, error.Message).AttachTo(error); }
                                 catch (Exception exception) when (exception is IOException || exception is XmlException
                                     || exception is ArgumentException || exception is InvalidDataException
                                     || exception is UnauthorizedAccessException || exception is FormatException
@@ -145,9 +145,9 @@ namespace App.Invoicing
             catch (Exception exception)
             {
                 EditorLog.WriteLog("", exception);
-                var diagnostic = Diagnostic.From(exception, Diagnostics.Style.Rendering, false, null, null);
-                File.WriteAllText(Path.Combine(workingDirectory, "error.txt"), diagnostic.Text, OutputEncoding);
-                try { diagnostic.Write(Path.Combine(workingDirectory, "diagnostic.xml")); }
+                var diagnostic = XsltError.FromException(exception, XsltStage.Transform, false, null, null);
+                File.WriteAllText(Path.Combine(workingDirectory, "error.txt"), diagnostic.Message, OutputEncoding);
+                try { diagnostic.WriteLog(Path.Combine(workingDirectory, "diagnostic.xml")); }
                 catch (Exception saveException) when (saveException is IOException || saveException is UnauthorizedAccessException
                     || saveException is ArgumentException || saveException is XmlException)
                 { EditorLog.WriteLog("", saveException); }
@@ -157,26 +157,26 @@ namespace App.Invoicing
 
         internal static byte[] Transform(byte[] xslt, byte[] xml, string localDependencyFolder = null)
         {
-            Diagnostics.Style stage = Diagnostics.Style.Syntax;
+            XsltStage stage = XsltStage.XmlStructure;
             bool stageByContract = true;
             string baseUri = null;
             try
             {
                 var prepared = PrepareStylesheet(xslt, out var document, false);
                 stageByContract = prepared == xslt;
-                stage = Diagnostics.Style.Preparation;
+                stage = XsltStage.Dependency;
                 if (document.GetHasIncludes() && localDependencyFolder == null)
                     throw new InvalidDataException("XSLT include/import erişimi kapalı. Yerel bağımlılıklar için Genel Ayarlar'ı kullanın.");
                 var localResolver = localDependencyFolder == null
                     ? null : new LocalFileResolver(localDependencyFolder);
                 baseUri = localResolver?.BaseUri() ?? "";
-                stage = Diagnostics.Style.Compilation;
+                stage = XsltStage.Compilation;
                 var style = new XslCompiledTransform();
                 using (var source = new MemoryStream(prepared, writable: false))
                 using (var reader = XmlDocuments.CreateReader(source, baseUri))
                     style.Load(reader, XsltSettings.Default, localResolver);
                 if (xml == null) return null;
-                stage = Diagnostics.Style.Rendering;
+                stage = XsltStage.Transform;
                 using (var input = new MemoryStream(xml, writable: false))
                 using (var reader = XmlDocuments.CreateReader(input, ""))
                 using (var output = new LimitedStream())
@@ -191,7 +191,7 @@ namespace App.Invoicing
             }
             catch (Exception exception)
             {
-                Diagnostic.From(exception, stage, stageByContract, baseUri, null).Attach(exception);
+                XsltError.FromException(exception, stage, stageByContract, baseUri, null).AttachTo(exception);
                 throw;
             }
         }
@@ -216,7 +216,7 @@ namespace App.Invoicing
             if (!source.IsVersionAtMostThree() || source.IsXslt2Or3Version() && !(allowExPath && source.IsXslt2Version()))
             {
                 var exception = new InvalidDataException("XSLT " + source.GetVersion() + " bu dönüşüm motoruyla çalıştırılamıyor. Desteklenen sürümler 1.0, 2.0 ve 3.0.");
-                Diagnostic.From(exception, Diagnostics.Style.Compatibility, false, null, null).Attach(exception);
+                XsltError.FromException(exception, XsltStage.VersionCompatibility, false, null, null).AttachTo(exception);
                 throw exception;
             }
             if (source.GetHasInlineScript())
