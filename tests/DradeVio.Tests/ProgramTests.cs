@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using App.Diagnostics;
@@ -23,6 +25,28 @@ namespace DradeVio.Tests
             return folder;
         }
 
+        /// <summary>
+        /// Mono posts every WinForms continuation to the thread that first made a control; the tests have no
+        /// message loop there, so a form's awaits run on this test thread while WaitFor pumps.
+        /// </summary>
+        internal sealed class PumpedContext : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> queue = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+
+            internal static void Install()
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SetSynchronizationContext(new PumpedContext());
+            }
+
+            public override void Post(SendOrPostCallback callback, object state) => queue.Enqueue(Tuple.Create(callback, state));
+
+            internal void Drain()
+            {
+                while (queue.TryDequeue(out var item)) item.Item1(item.Item2);
+            }
+        }
+
         internal static void WaitFor(Func<bool> condition, int seconds = 60)
         {
             var clock = Stopwatch.StartNew();
@@ -30,7 +54,8 @@ namespace DradeVio.Tests
             {
                 if (clock.Elapsed.TotalSeconds > seconds) throw new TimeoutException("Koşul zamanında sağlanmadı.");
                 Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
+                (SynchronizationContext.Current as PumpedContext)?.Drain();
+                Thread.Sleep(20);
             }
         }
 
@@ -40,6 +65,7 @@ namespace DradeVio.Tests
         public void EditorOpensWithLicensedGalleryAndFirstTemplateOnItsSample()
         {
             TestLicense.Grant("standart");
+            PumpedContext.Install();
             string data = NewFolder();
             using (var form = new TemplateEditorForm(data, null, new Installation(data, "Norremex.DradeVio.Installation.v1")))
             {
