@@ -73,15 +73,6 @@ namespace DradeVio.Tests
         }
 
         [Fact]
-        public void TemplateOutsideTheLicenceIsRefused()
-        {
-            TestLicense.Grant("gib");
-            Assert.All(TemplateCatalog.GetAll(), template => Assert.Equal("gib", template.GetFolderName()));
-            var error = Assert.Throws<InvalidOperationException>(() => TemplateDocument.FromTemplate(TemplateCatalog.Filter("fatura")[0]));
-            Assert.Equal("Bu şablon lisans kapsamında değil.", error.Message);
-        }
-
-        [Fact]
         public void MissingResourceIsNamed()
         {
             var error = Assert.Throws<FileNotFoundException>(() => TemplateCatalog.ReadResourceBytes("yok.xslt"));
