@@ -57,22 +57,6 @@ namespace DradeVio.Tests
         }
 
         [Fact]
-        public void DespatchAdviceFindsTheIrsaliyeTemplate()
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xslt");
-            File.WriteAllBytes(path, TemplateCatalog.ReadResourceBytes("irsaliye.xslt"));
-            try
-            {
-                InvoiceTemplate sample = TemplateCatalog.FindSampleTemplate(TemplateDocument.FromFile(path));
-                string kind = DocumentKind.DetectDocumentKind(XmlDocuments.LoadXmlBytes(TemplateCatalog.ReadResourceBytes(sample.GetOutputFileName())));
-                InvoiceTemplate match = TemplateCatalog.GetAll().First(template => template.GetXsltFileName() == kind);
-                Assert.Equal("irsaliye", match.GetId());
-                Assert.Contains("NRI2024000000031", Render(TemplateDocument.FromTemplate(match).GetCurrentBytes(), match));
-            }
-            finally { File.Delete(path); }
-        }
-
-        [Fact]
         public void MissingResourceIsNamed()
         {
             var error = Assert.Throws<FileNotFoundException>(() => TemplateCatalog.ReadResourceBytes("yok.xslt"));

@@ -22,13 +22,8 @@ namespace DradeVio.Tests
         public void CodeTabEditsAppliesReportsTheLineAndUndoes()
         {
             TestLicense.Grant();
-            ProgramTests.PumpedContext.Install();
-            string data = ProgramTests.NewFolder();
-            using (var form = new TemplateEditorForm(data, null, null))
+            using (TemplateEditorForm form = ProgramTests.ShowEditor(ProgramTests.NewFolder()))
             {
-                form.Show();
-                Task<bool> ready = form.PreviewReadyTask;
-                ProgramTests.WaitFor(() => ready.IsCompleted, 120);
                 var tabs = ProgramTests.Find<TabControl>(form, "DocumentTabs");
                 tabs.SelectedIndex = 1;
                 Application.DoEvents();

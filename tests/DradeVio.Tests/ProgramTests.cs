@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -65,19 +66,54 @@ namespace DradeVio.Tests
         public void EditorOpensWithLicensedGalleryAndFirstTemplateOnItsSample()
         {
             TestLicense.Grant("standart");
-            PumpedContext.Install();
-            string data = NewFolder();
-            using (var form = new TemplateEditorForm(data, null, new Installation(data, "Norremex.DradeVio.Installation.v1")))
+            using (TemplateEditorForm form = ShowEditor(NewFolder()))
             {
-                form.Show();
-                Task<bool> ready = form.PreviewReadyTask;
-                WaitFor(() => ready.IsCompleted, 120);
                 var gallery = Find<ListBox>(form, "TemplateGallery");
                 InvoiceTemplate[] licensed = TemplateCatalog.GetAll();
                 Assert.Equal(licensed, gallery.Items.Cast<InvoiceTemplate>());
                 Assert.DoesNotContain(licensed, template => template.GetFolderName() != "standart");
                 Assert.Equal("NORREMEX XSLT Editor — " + licensed[0].GetDisplayName(), form.Text);
                 Assert.Contains(form.Controls.Find("DocumentFooter", true).Single().Controls.OfType<Label>(), label => label.Text.StartsWith("Örnek · "));
+                form.Hide();
+            }
+        }
+
+        internal static TemplateEditorForm ShowEditor(string data, string startupPath = null)
+        {
+            PumpedContext.Install();
+            var form = new TemplateEditorForm(data, startupPath);
+            form.Show();
+            Task<bool> ready = form.PreviewReadyTask;
+            WaitFor(() => ready.IsCompleted, 120);
+            return form;
+        }
+
+        [Fact]
+        public void TemplateFileOpensAndJoinsTheRecentFiles()
+        {
+            TestLicense.Grant();
+            string data = NewFolder(), path = Path.Combine(data, "benim.xslt");
+            File.WriteAllBytes(path, TemplateCatalog.ReadResourceBytes("fatura.xslt"));
+            using (TemplateEditorForm form = ShowEditor(data, path))
+            {
+                Assert.Equal("NORREMEX XSLT Editor — benim.xslt", form.Text);
+                Assert.Equal(new[] { "benim.xslt" }, Find<ListBox>(form, "RecentTemplates").Items.Cast<object>().Select(item => item.ToString()));
+                form.Hide();
+            }
+            Assert.Equal(new[] { path }, new RecentFiles(data).Load());
+        }
+
+        [Fact]
+        public void DocumentOfAnotherKindSwitchesToItsTemplate()
+        {
+            TestLicense.Grant();
+            string data = NewFolder(), path = Path.Combine(data, "sevk.xml");
+            File.WriteAllBytes(path, TemplateCatalog.ReadResourceBytes("irsaliye-ornek.xml"));
+            using (TemplateEditorForm form = ShowEditor(data))
+            {
+                typeof(TemplateEditorForm).GetMethod("LoadDocument", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { path });
+                Assert.Equal("NORREMEX XSLT Editor — e-İrsaliye · Standart", form.Text);
+                Assert.Contains(form.Controls.Find("DocumentFooter", true).Single().Controls.OfType<Label>(), label => label.Text == "sevk.xml");
                 form.Hide();
             }
         }
