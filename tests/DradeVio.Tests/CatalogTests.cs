@@ -57,6 +57,26 @@ namespace DradeVio.Tests
         }
 
         [Fact]
+        public void AppearanceTabSetsColumnsAndColours()
+        {
+            InvoiceTemplate fatura = TemplateCatalog.GetAll().Single(template => template.GetId() == "fatura");
+            TemplateDocument document = TemplateDocument.FromTemplate(fatura);
+            document.ApplyEdit(xml =>
+            {
+                ColumnVisibility.SetColumnSelection(xml, "discount", false);
+                ColumnVisibility.SetColumnSelection(xml, "gtip", true);
+                ThemeStyler.ApplyPalette(xml, new[] { "#112233", null, null, null, "#AA0000" });
+            });
+            string html = Render(document.GetCurrentBytes(), fatura);
+            Assert.DoesNotContain("İskonto</th>", html);
+            Assert.Contains("GTİP</th>", html);
+            Assert.Contains("color: #112233 !important;", html);
+            Assert.Equal("• Renk paleti" + Environment.NewLine + "• Sütun görünürlüğü", document.DescribeChanges());
+            var refused = Assert.Throws<InvalidDataException>(() => document.ApplyEdit(xml => ColumnVisibility.SetColumnSelection(xml, "code", false)));
+            Assert.Equal("En az bir temel sütun görünür kalmalı.", refused.Message);
+        }
+
+        [Fact]
         public void MissingResourceIsNamed()
         {
             var error = Assert.Throws<FileNotFoundException>(() => TemplateCatalog.ReadResourceBytes("yok.xslt"));

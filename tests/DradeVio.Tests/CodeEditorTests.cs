@@ -80,6 +80,27 @@ namespace DradeVio.Tests
         }
 
         [Fact]
+        public async Task SaveWritesOnlyAStylesheetThatTransformsAndNeverOverTheSource()
+        {
+            TestLicense.Grant();
+            string folder = ProgramTests.NewFolder(), source = Path.Combine(folder, "kaynak.xslt"), target = Path.Combine(folder, "yeni.xslt");
+            File.WriteAllText(source, Version2Style);
+            TemplateDocument document = TemplateDocument.FromFile(source);
+            byte[] xml = TemplateCatalog.ReadResourceBytes("efatura-ornek.xml");
+            var saver = new TemplateSaver();
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => saver.SaveAsync(document, source, xml, null));
+            Assert.Equal("Kaynak dosyanın üzerine kaydedilemez. Yeni bir ad seçin.", refused.Message);
+
+            document.LoadFromText(Version2Style.Replace("<p>", "<p><xsl:bogus/>"));
+            await Assert.ThrowsAsync<InvalidDataException>(() => saver.SaveAsync(document, target, xml, null));
+            Assert.False(File.Exists(target));
+            document.Undo();
+            await saver.SaveAsync(document, target, xml, null);
+            Assert.Equal(document.GetCurrentBytes(), File.ReadAllBytes(target));
+            Assert.Equal(new[] { "kaynak.xslt", "yeni.xslt" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+        }
+
+        [Fact]
         public async Task BatchConversionChecksTheDocumentAndItsKind()
         {
             TestLicense.Grant();
