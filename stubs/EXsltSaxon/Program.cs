@@ -4,7 +4,8 @@
 // xsl:function, xsl:for-each-group, sequences, character maps, …) fails with the engine's own message.
 // Command line: EXsltSaxon.exe WORKING-FOLDER. Reads style.xslt, invoice.xml when present and
 // local-stylesheet-folder.txt when present (xsl:include/import then resolve to files in that folder only,
-// otherwise to nothing); writes invoice.html and exits 0, or writes the message to error.txt and exits 1.
+// otherwise to nothing); writes invoice.html and exits 0, or writes the message to error.txt and exits 1. An error
+// with a line also gets diagnostic.xml, in the form of DradeVio's own worker (DiagnosticReport.WriteDiagnostic).
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -17,6 +18,8 @@ using System.Xml.Xsl;
 internal static class Program
 {
     private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false);
+    // The values of App.Diagnostics.XsltStage that this worker's errors fall in.
+    private const int XmlStructure = 0, Compilation = 1, DocumentXml = 4, Transform = 5;
 
     private static int Main(string[] args)
     {
@@ -28,6 +31,7 @@ internal static class Program
         string folder = args[0], inputPath = Path.Combine(folder, "invoice.xml"), linkPath = Path.Combine(folder, "local-stylesheet-folder.txt");
         FolderResolver resolver = null;
         XDocument stylesheet = null;
+        int stage = XmlStructure;
         try
         {
             resolver = new FolderResolver(File.Exists(linkPath) ? File.ReadAllText(linkPath, Utf8).Trim() : null);
@@ -35,8 +39,10 @@ internal static class Program
             using (FileStream source = File.OpenRead(Path.Combine(folder, "style.xslt")))
             using (XmlReader reader = XmlReader.Create(source, CreateReaderSettings(), resolver.GetBaseUri()))
                 stylesheet = XDocument.Load(reader, LoadOptions.SetLineInfo | LoadOptions.SetBaseUri | LoadOptions.PreserveWhitespace);
+            stage = Compilation;
             XslCompiledTransform style = Compile(stylesheet, resolver);
             if (!File.Exists(inputPath)) return 0;
+            stage = Transform;
             XmlWriterSettings settings = style.OutputSettings.Clone();
             settings.Encoding = Utf8;
             using (MemoryStream output = new MemoryStream())
@@ -50,8 +56,13 @@ internal static class Program
         }
         catch (Exception exception)
         {
-            if (IsUnformattedXsltError(exception)) exception = resolver?.GetFailure() ?? Diagnose(stylesheet, resolver);
+            if (IsUnformattedXsltError(exception))
+            {
+                exception = resolver?.GetFailure() ?? Diagnose(stylesheet, resolver);
+                stage = Compilation;
+            }
             File.WriteAllText(Path.Combine(folder, "error.txt"), Describe(exception), Utf8);
+            WriteDiagnostic(folder, stage, exception, resolver?.GetBaseUri());
             return 1;
         }
     }
@@ -89,6 +100,24 @@ internal static class Program
         if (exception is XsltException xslt && xslt.LineNumber > 0) return "XSLT satır " + xslt.LineNumber + ": " + message;
         if (exception is XmlException xml && xml.LineNumber > 0) return "XML satır " + xml.LineNumber + ": " + message;
         return message;
+    }
+
+    // An XML error while transforming lies in invoice.xml; the line is the editor's only where it is in style.xslt.
+    private static void WriteDiagnostic(string folder, int stage, Exception exception, string baseUri)
+    {
+        int line = 0, column = 0;
+        string source = null;
+        if (exception is XsltException xslt) { line = xslt.LineNumber; column = xslt.LinePosition; source = xslt.SourceUri; }
+        if (exception is XmlException xml)
+        {
+            line = xml.LineNumber; column = xml.LinePosition; source = xml.SourceUri;
+            if (stage == Transform) stage = DocumentXml;
+        }
+        if (line <= 0) return;
+        bool editor = stage != DocumentXml && (string.IsNullOrEmpty(source) || source == baseUri);
+        string file = editor || stage == DocumentXml ? "" : Path.GetFileName(new Uri(source).LocalPath);
+        new XElement("diagnostic", new XAttribute("stage", stage), new XAttribute("line", line), new XAttribute("column", column),
+            new XAttribute("editor", editor), new XAttribute("file", file)).Save(Path.Combine(folder, "diagnostic.xml"));
     }
 
     private sealed class FolderResolver : XmlUrlResolver

@@ -80,6 +80,20 @@ namespace DradeVio.Tests
         }
 
         [Fact]
+        public async Task Xslt2ErrorCarriesItsLineIntoTheEditor()
+        {
+            TestLicense.Grant();
+            byte[] broken = Encoding.UTF8.GetBytes(Version2Style.Replace("select=\"/n1:Invoice/cbc:ID\"", "select=\"upper-case(/n1:Invoice/cbc:ID)\"")
+                .Replace("<p>", "\n\n<p>"));
+            var error = await Assert.ThrowsAsync<InvalidDataException>(() => XsltTransformer.TransformAsync(broken,
+                TemplateCatalog.ReadResourceBytes("efatura-ornek.xml")));
+            XsltError problem = XsltError.FromException(error, XsltStage.Transform);
+            Assert.Equal(3, problem.Line);
+            Assert.True(problem.IsEditor);
+            Assert.Equal(XsltStage.Compilation, problem.Stage);
+        }
+
+        [Fact]
         public async Task SaveWritesOnlyAStylesheetThatTransformsAndNeverOverTheSource()
         {
             TestLicense.Grant();
