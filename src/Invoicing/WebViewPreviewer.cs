@@ -149,7 +149,9 @@ namespace App.Invoicing
                 throw new InvalidDataException(
                     "Güvenli tarayıcı önizlemesi için HTML başlığı bulunamadı.");
             File.WriteAllText(path, content.Insert(head + "<head>".Length, meta), XsltTransformer.OutputEncoding);
-            var startInfo = new ProcessStartInfo(path) { UseShellExecute = true };
+            var startInfo = Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(path) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", "\"" + path + "\"") { UseShellExecute = false };
             using (Process.Start(startInfo)) { }
         }
         internal Task<string> RunScriptAsync(string script)

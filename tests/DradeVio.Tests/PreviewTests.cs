@@ -108,6 +108,39 @@ namespace DradeVio.Tests
         }
 
         [Fact]
+        public async Task OpenInBrowserHandsThePageToTheDesktopBrowser()
+        {
+            // The desktop's text/html default is a command of this test's own that keeps the page it is given.
+            Directory.CreateDirectory(Path.Combine(folder, "applications"));
+            File.WriteAllText(Path.Combine(folder, "mimeapps.list"), "[Default Applications]\ntext/html=dradevio-test.desktop\n");
+            File.WriteAllText(Path.Combine(folder, "applications", "dradevio-test.desktop"),
+                "[Desktop Entry]\nType=Application\nName=Test\nExec=sh " + folder + "/record.sh %f\n");
+            File.WriteAllText(Path.Combine(folder, "record.sh"), "cp \"$1\" \"$(dirname \"$0\")/opened.html\"\n");
+            string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+            try
+            {
+                InvoiceTemplate template = Fatura();
+                byte[] xml = TemplateCatalog.ReadResourceBytes(template.GetOutputFileName());
+                WebViewPreviewer preview = CreatePreviewer();
+                await preview.LoadHtmlAsync(XsltTransformer.Transform(TemplateDocument.FromTemplate(template).GetCurrentBytes(), xml), true);
+                preview.OpenInBrowser();
+
+                string opened = Path.Combine(folder, "opened.html");
+                for (int wait = 0; wait < 100 && !File.Exists(opened); wait++) await Task.Delay(100);
+                string page = File.ReadAllText(opened);
+                Assert.Contains("http-equiv=\"Content-Security-Policy\"", page);
+                Assert.Contains(XDocument.Load(new MemoryStream(xml)).Root.Element(XmlDocuments.CommonBasicNamespace + "ID").Value, page);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            }
+        }
+
+        [Fact]
         public void OpenInBrowserNeedsAPreview()
         {
             InvalidOperationException error = Assert.Throws<InvalidOperationException>(() => CreatePreviewer().OpenInBrowser());
