@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs, once per machine, what DradeVio's build, tests and start need from Debian.
 set -euo pipefail
-wanted=(mono-devel xvfb xauth chromium cups-client xdg-utils fonts-dejavu-core poppler-utils)
+wanted=(mono-devel xvfb xauth chromium cups-client xdg-utils file fonts-dejavu-core poppler-utils)
 command -v npm >/dev/null || wanted+=(nodejs npm)
 missing=()
 for package in "${wanted[@]}"; do
