@@ -519,7 +519,7 @@ internal sealed partial class TemplateEditorForm : Form
     }
     private void SetControlsEnabled(bool enabled)
     {
-        foreach(Control control in Controls[0].Controls) if(control!=statusLabel) control.Enabled=enabled;
+        foreach(Control control in Controls[0].Controls) if(control!=statusLabel.Parent) control.Enabled=enabled; else foreach(Control child in control.Controls) if(child!=statusLabel) child.Enabled=enabled;
     }
     private void UpdateCommands()
     {
