@@ -100,10 +100,10 @@ namespace App.Invoicing
             // that block holds a non-empty header cell inside a thead, and at least one cell
             // outside a thead.
             return parameters
-                .Select((XElement parameter) => new ParameterCells<XElement, XElement[]>(parameter, conditions["$" + (string)parameter.Attribute("name")].SelectMany((XElement condition) => condition.Elements()).Where(IsCell).ToArray()))
-                .Select((ParameterCells<XElement, XElement[]> entry) => new HeaderPair<ParameterCells<XElement, XElement[]>, XElement>(entry, entry.Cells().FirstOrDefault(IsInsideThead)))
-                .Where((HeaderPair<ParameterCells<XElement, XElement[]>, XElement> pair) => pair.Header() != null && !string.IsNullOrWhiteSpace(pair.Header().Value) && pair.TransparentIdentifier().Cells().Any((XElement cell) => !IsInsideThead(cell)))
-                .Select((HeaderPair<ParameterCells<XElement, XElement[]>, XElement> pair) => new ColumnInfo(pair.TransparentIdentifier().Parameter(), pair.Header().Value.Trim()))
+                .Select((XElement parameter) => (Parameter: parameter, Cells: conditions["$" + (string)parameter.Attribute("name")].SelectMany((XElement condition) => condition.Elements()).Where(IsCell).ToArray()))
+                .Select(entry => (Entry: entry, Header: entry.Cells.FirstOrDefault(IsInsideThead)))
+                .Where(pair => pair.Header != null && !string.IsNullOrWhiteSpace(pair.Header.Value) && pair.Entry.Cells.Any((XElement cell) => !IsInsideThead(cell)))
+                .Select(pair => new ColumnInfo(pair.Entry.Parameter, pair.Header.Value.Trim()))
                 .ToArray();
         }
 
@@ -145,23 +145,23 @@ namespace App.Invoicing
             // Requested states are keyed by name; a duplicate name in the input makes ToDictionary
             // throw, and any document column not passed in keeps its current state.
             Dictionary<string, bool> visibilityByName = columns.ToDictionary((ColumnInfo entry) => entry.Name(), (ColumnInfo entry) => entry.IsSelected(), StringComparer.Ordinal);
-            (ColumnInfo, bool)[] array = GetShowColumns(document).Select((ColumnInfo entry) => new ValueTuple<ColumnInfo, bool>(entry, visibilityByName.TryGetValue(entry.Name(), out var value) ? value : entry.IsSelected())).ToArray();
+            (ColumnInfo Column, bool Visible)[] selections = GetShowColumns(document).Select((ColumnInfo entry) => (entry, visibilityByName.TryGetValue(entry.Name(), out var value) ? value : entry.IsSelected())).ToArray();
             // Every selection is checked before any attribute is written, so a rejected set leaves
             // the document unchanged.
-            if (!array.Any(delegate((ColumnInfo, bool) entry)
+            if (!selections.Any(delegate((ColumnInfo Column, bool Visible) entry)
             {
-                if (!entry.Item1.IsExportOnly())
+                if (!entry.Column.IsExportOnly())
                 {
-                    return entry.Item2;
+                    return entry.Visible;
                 }
                 return false;
             }))
             {
                 throw new System.IO.InvalidDataException("En az bir temel sütun görünür kalmalı.");
             }
-            foreach (var item in array)
+            foreach (var item in selections)
             {
-                item.Item1.Element().SetAttributeValue("select", item.Item2 ? "true()" : "false()");
+                item.Column.Element().SetAttributeValue("select", item.Visible ? "true()" : "false()");
             }
         }
     }
