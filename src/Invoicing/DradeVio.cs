@@ -38,7 +38,7 @@ namespace App.Invoicing
 			{
 				if (selectParam != null)
 				{
-					return ((string)selectParam.Attribute((XName)"select")).Trim(new char[1] { '\'' });
+					return ((string)selectParam.Attribute("select")).Trim(new char[1] { '\'' });
 				}
 				return "";
 			}
@@ -61,7 +61,7 @@ namespace App.Invoicing
 				{
 					return false;
 				}
-				return image.Ancestors((XName)"div").Any((XElement div) => (string)div.Attribute((XName)"class") == "invoice-brand__visuals");
+				return image.Ancestors("div").Any((XElement div) => (string)div.Attribute("class") == "invoice-brand__visuals");
 			}
 		}
 
@@ -93,26 +93,26 @@ namespace App.Invoicing
 		internal static ArchiveStampImage Detect(XDocument document)
 		{
 			XElement[] parameters = (from XElement element in document.Root.Elements(Xsl + "param")
-				where (string)element.Attribute((XName)"name") == "archiveStampImage"
+				where (string)element.Attribute("name") == ParamName
 				select element).ToArray();
 			XElement[] images = (from XElement element in document.Descendants()
-				where element.Name.Namespace != Xsl && element.Name.LocalName == "img" && (string)element.Attribute((XName)"data-role") == "archive-stamp-image"
+				where element.Name.Namespace != Xsl && element.Name.LocalName == "img" && (string)element.Attribute("data-role") == ImageRole
 				select element).ToArray();
 			if (parameters.Length > 0 || images.Length > 0)
 			{
-				if (parameters.Length != 1 || images.Length != 1 || (string)images[0].Attribute((XName)"src") != "{$" + "archiveStampImage" + "}" || parameters[0].Nodes().Any())
+				if (parameters.Length != 1 || images.Length != 1 || (string)images[0].Attribute("src") != "{$" + ParamName + "}" || parameters[0].Nodes().Any())
 				{
 					return null;
 				}
-				string text = (string)parameters[0].Attribute((XName)"select");
-				if (text == null || text.Length < 2 || text[0] != '\'' || text.IndexOf('\'', 1) != text.Length - 1)
+				string select = (string)parameters[0].Attribute("select");
+				if (select == null || select.Length < 2 || select[0] != '\'' || select.IndexOf('\'', 1) != select.Length - 1)
 				{
 					return null;
 				}
 				XElement condition = FindStampCondition(images[0]);
 				return new ArchiveStampImage(parameters[0], images[0], (condition == null) ? null : FindQrCode(document), condition);
 			}
-			if (document.Descendants(Xsl + "variable").Any((XElement element) => (string)element.Attribute((XName)"name") == "archiveStampImage") || document.Descendants(Xsl + "param").Any((XElement element) => (string)element.Attribute((XName)"name") == "archiveStampImage"))
+			if (document.Descendants(Xsl + "variable").Any((XElement element) => (string)element.Attribute("name") == ParamName) || document.Descendants(Xsl + "param").Any((XElement element) => (string)element.Attribute("name") == ParamName))
 			{
 				return null;
 			}
@@ -128,12 +128,12 @@ namespace App.Invoicing
 		{
 			XElement wrapper = image.Parent;
 			XElement condition = wrapper?.Parent;
-			if (wrapper?.Name != (XName)"div" || condition?.Name != Xsl + "if" || (string)condition.Parent?.Attribute((XName)"class") != "invoice-parties__supplier" || wrapper.Elements().Count() != 1 || condition.Elements().Count() != 1)
+			if (wrapper?.Name != "div" || condition?.Name != Xsl + "if" || (string)condition.Parent?.Attribute("class") != "invoice-parties__supplier" || wrapper.Elements().Count() != 1 || condition.Elements().Count() != 1)
 			{
 				return null;
 			}
-			string test = (string)condition.Attribute((XName)"test") ?? "";
-			if (!(string.Join(" ", test.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) == "normalize-space($" + "archiveStampImage" + ") and normalize-space(n1:Invoice/cbc:ProfileID) = 'EARSIVFATURA'"))
+			string test = (string)condition.Attribute("test") ?? "";
+			if (!(string.Join(" ", test.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)) == "normalize-space($" + ParamName + ") and normalize-space(n1:Invoice/cbc:ProfileID) = 'EARSIVFATURA'"))
 			{
 				return null;
 			}
@@ -142,18 +142,18 @@ namespace App.Invoicing
 
 		private static XElement FindQrCode(XDocument document)
 		{
-			if (!document.Root.Elements(Xsl + "template").Any((XElement template) => (string)template.Attribute((XName)"name") == "archiveQrPayload"))
+			if (!document.Root.Elements(Xsl + "template").Any((XElement template) => (string)template.Attribute("name") == "archiveQrPayload"))
 			{
 				return null;
 			}
-			XElement[] array = (from XElement div in document.Root.Elements(Xsl + "template").Where((XElement template) => (string)template.Attribute((XName)"name") == "invoiceBody").Descendants((XName)"div")
-				where (string)div.Attribute((XName)"id") == "invoiceqrcode" && (string)div.Attribute((XName)"class") == "invoice-brand__qr" && (string)div.Parent?.Attribute((XName)"class") == "invoice-brand__marks" && div.Parent.Elements((XName)"div").Any((XElement sibling) => (string)sibling.Attribute((XName)"class") == "header__stamp") && div.GetNamespaceOfPrefix("n1") == XmlDocuments.InvoiceNamespace && div.GetNamespaceOfPrefix("cbc") == XmlDocuments.CommonBasicNamespace
+			XElement[] candidates = (from XElement div in document.Root.Elements(Xsl + "template").Where((XElement template) => (string)template.Attribute("name") == "invoiceBody").Descendants("div")
+				where (string)div.Attribute("id") == "invoiceqrcode" && (string)div.Attribute("class") == "invoice-brand__qr" && (string)div.Parent?.Attribute("class") == "invoice-brand__marks" && div.Parent.Elements("div").Any((XElement sibling) => (string)sibling.Attribute("class") == "header__stamp") && div.GetNamespaceOfPrefix("n1") == XmlDocuments.InvoiceNamespace && div.GetNamespaceOfPrefix("cbc") == XmlDocuments.CommonBasicNamespace
 				select div).ToArray();
-			if (array.Length != 1)
+			if (candidates.Length != 1)
 			{
 				return null;
 			}
-			return array[0];
+			return candidates[0];
 		}
 
 		internal void SetImage(string value)
@@ -176,7 +176,7 @@ namespace App.Invoicing
 			}
 			if (selectParam != null)
 			{
-				selectParam.SetAttributeValue((XName)"select", "'" + value + "'");
+				selectParam.SetAttributeValue("select", "'" + value + "'");
 				if (value.Length != 0 && IsComplete)
 				{
 					WrapInStampDiv();
@@ -187,15 +187,15 @@ namespace App.Invoicing
 			{
 				return;
 			}
-			XElement param = new XElement(Xsl + "param", new XAttribute((XName)"name", (object)"archiveStampImage"), new XAttribute((XName)"select", "'" + value + "'"));
+			XElement param = new XElement(Xsl + "param", new XAttribute("name", ParamName), new XAttribute("select", "'" + value + "'"));
 			qrCode.Document.Root.Elements(Xsl + "template").First().AddBeforeSelf(param);
 			WrapInStampDiv();
 		}
 
 		internal void WrapInStampDiv()
 		{
-			XElement condition = (from XElement img in XmlDocuments.LoadXmlBytes(TemplateCatalog.ReadResourceBytes("arsiv.xslt")).Descendants((XName)"img")
-				where (string)img.Attribute((XName)"data-role") == "archive-stamp-image"
+			XElement condition = (from XElement img in XmlDocuments.LoadXmlBytes(TemplateCatalog.ReadResourceBytes("arsiv.xslt")).Descendants("img")
+				where (string)img.Attribute("data-role") == ImageRole
 				select img).Single().Parent.Parent;
 			XElement wrapper = new XElement(condition.Parent.Name, condition.Parent.Attributes(), new XElement(condition));
 			qrCode.AddBeforeSelf(wrapper);
@@ -311,40 +311,40 @@ namespace App.Invoicing
 
 		internal void ValidateRow(int row)
 		{
-			string text = "Banka satırı " + row + " · ";
+			string prefix = "Banka satırı " + row + " · ";
 			if (string.IsNullOrWhiteSpace(BankName) || BankName.Length > 150)
 			{
-				throw new InvalidDataException(text + "Banka adı 1–150 karakter olmalı.");
+				throw new InvalidDataException(prefix + "Banka adı 1–150 karakter olmalı.");
 			}
-			string text2 = NormalizeCode(Iban);
-			if (!Regex.IsMatch(text2, "^[A-Z]{2}[0-9]{2}[A-Z0-9]{11,30}$") || (text2.StartsWith("TR", StringComparison.Ordinal) && (!Regex.IsMatch(text2, "^TR[0-9]{7}0[A-Z0-9]{16}$") || !IsValidIbanChecksum(text2))))
+			string iban = NormalizeCode(Iban);
+			if (!Regex.IsMatch(iban, "^[A-Z]{2}[0-9]{2}[A-Z0-9]{11,30}$") || (iban.StartsWith("TR", StringComparison.Ordinal) && (!Regex.IsMatch(iban, "^TR[0-9]{7}0[A-Z0-9]{16}$") || !IsValidIbanChecksum(iban))))
 			{
-				throw new InvalidDataException(text + "IBAN biçimini ve kontrol basamaklarını doğrulayın.");
+				throw new InvalidDataException(prefix + "IBAN biçimini ve kontrol basamaklarını doğrulayın.");
 			}
 			if (!Regex.IsMatch(NormalizeCode(Currency), "^[A-Z]{3}$"))
 			{
-				throw new InvalidDataException(text + "Para birimi üç harfli olmalı (TRY, USD, EUR).");
+				throw new InvalidDataException(prefix + "Para birimi üç harfli olmalı (TRY, USD, EUR).");
 			}
 			if (!string.IsNullOrWhiteSpace(Swift) && !Regex.IsMatch(NormalizeCode(Swift), "^[A-Z]{6}[A-Z0-9]{2}([A-Z0-9]{3})?$"))
 			{
-				throw new InvalidDataException(text + "SWIFT/BIC 8 veya 11 karakter olmalı.");
+				throw new InvalidDataException(prefix + "SWIFT/BIC 8 veya 11 karakter olmalı.");
 			}
 			if (new string[3] { Branch, AccountNumber, Description }.Any((string field) => field?.Length > 250))
 			{
-				throw new InvalidDataException(text + "Şube, hesap ve açıklama en fazla 250 karakter olabilir.");
+				throw new InvalidDataException(prefix + "Şube, hesap ve açıklama en fazla 250 karakter olabilir.");
 			}
 		}
 
 		private static bool IsValidIbanChecksum(string value)
 		{
-			int num = 0;
-			string text = value.Substring(4) + value.Substring(0, 4);
-			for (int i = 0; i < text.Length; i++)
+			int remainder = 0;
+			string rearranged = value.Substring(4) + value.Substring(0, 4);
+			for (int i = 0; i < rearranged.Length; i++)
 			{
-				char c = text[i];
-				num = ((c <= '9') ? ((num * 10 + c - 48) % 97) : ((num * 100 + c - 65 + 10) % 97));
+				char c = rearranged[i];
+				remainder = ((c <= '9') ? ((remainder * 10 + c - '0') % 97) : ((remainder * 100 + c - 'A' + 10) % 97));
 			}
-			return num == 1;
+			return remainder == 1;
 		}
 	}
 	internal sealed class AccountGroup
