@@ -12,7 +12,7 @@ namespace App.Invoicing
 {
 internal sealed class TemplateDocument
 {
-    private readonly Stack<(byte[] Bytes, bool Auto)> undo = new Stack<(byte[] Bytes, bool Auto)>();
+    private readonly Stack<(byte[] Bytes, bool Manual)> undo = new Stack<(byte[] Bytes, bool Manual)>();
 	private TemplateDocument(byte[] source, string name, string path, InvoiceTemplate template)
 	{
 		sourceBytes = source;
@@ -35,7 +35,7 @@ internal sealed class TemplateDocument
 	private XDocument document;
 	private StylesheetInfo inspection;
 	private readonly bool isTemplate;
-	private bool autoSaved;
+	private bool hasManualEdits;
 	internal string GetFileName() => fileName;
 	internal string GetFilePath() => filePath;
 	internal InvoiceTemplate GetTemplate() => template;
@@ -50,7 +50,7 @@ internal sealed class TemplateDocument
 	/// </summary>
 	internal bool HasUnsavedChanges() => savedBytes == null || !currentBytes.SequenceEqual(savedBytes);
 	internal bool CanUndo() => undo.Count != 0;
-	internal bool GetHasManualEdits() => autoSaved;
+	internal bool GetHasManualEdits() => hasManualEdits;
 	internal string FindPaperSize()
 	{
 		string paper = GetPaperSize(false);
@@ -97,7 +97,7 @@ internal sealed class TemplateDocument
 	}
 	internal static TemplateDocument FromEditableCopy(InvoiceTemplate template) => new TemplateDocument(InvoiceBrandingXslt.BuildBrandedXslt(template), template.GetDisplayName() + " · Düzenlenebilir kopya", null, template) { savedBytes = null };
 	internal static TemplateDocument FromFile(String path) => new TemplateDocument(XmlDocuments.ReadFileBytes(path), Path.GetFileName(path), Path.GetFullPath(path), null);
-	internal static TemplateDocument FromSource(XsltResource recovery) => new TemplateDocument(recovery.Content(), recovery.Name(), null, null);
+	internal static TemplateDocument FromSource(XsltResource resource) => new TemplateDocument(resource.Content(), resource.Name(), null, null);
 	internal void ApplyEdit(Action<XDocument> change)
 	{
 		// The change runs on a copy, so an exception inside the callback leaves the current
@@ -105,7 +105,7 @@ internal sealed class TemplateDocument
 		XDocument next = new XDocument(document);
 		change(next);
 		// A structural edit keeps the existing manual-edit flag instead of clearing it.
-		Commit(next, XmlDocuments.SaveXml(next, currentBytes), autoSaved);
+		Commit(next, XmlDocuments.SaveXml(next, currentBytes), hasManualEdits);
 	}
 	internal void LoadFromText(string decodedText)
 	{ XDocument next = XmlDocuments.LoadXml(decodedText); byte[] bytes = TextCodec.EncodeText(decodedText, next.Declaration?.Encoding, currentBytes); if (bytes.Length > 24 * 1024 * 1024) throw new InvalidDataException("XSLT dosyası 24 MB sınırını aşıyor."); Commit(next, bytes, true); }
@@ -115,15 +115,15 @@ internal sealed class TemplateDocument
 	/// StylesheetInfo is built before any field changes; if it throws on a non-XSLT root, the
 	/// document stays as it was.
 	/// </summary>
-	private void Commit(XDocument next, byte[] bytes, bool auto) { if (bytes.SequenceEqual(currentBytes)) return; StylesheetInfo nextInspection = new StylesheetInfo(next); undo.Push((currentBytes, autoSaved)); currentBytes = bytes; autoSaved = auto; document = next; inspection = nextInspection; if (undo.Count > 15) { var kept = undo.Take(15).Reverse().ToArray(); undo.Clear(); foreach (var item in kept) undo.Push(item); } }
+	private void Commit(XDocument next, byte[] bytes, bool manual) { if (bytes.SequenceEqual(currentBytes)) return; StylesheetInfo nextInspection = new StylesheetInfo(next); undo.Push((currentBytes, hasManualEdits)); currentBytes = bytes; hasManualEdits = manual; document = next; inspection = nextInspection; if (undo.Count > 15) { var kept = undo.Take(15).Reverse().ToArray(); undo.Clear(); foreach (var item in kept) undo.Push(item); } }
 	/// <summary>
 	/// The document is parsed again from the restored bytes rather than kept from before, so the
 	/// document, the inspection and currentBytes always describe the same content.
 	/// </summary>
-	internal void Undo() { if (undo.Count == 0) return; var previous = undo.Pop(); currentBytes = previous.Bytes; autoSaved = previous.Auto; document = XmlDocuments.LoadXmlBytes(currentBytes); inspection = new StylesheetInfo(document); }
+	internal void Undo() { if (undo.Count == 0) return; var previous = undo.Pop(); currentBytes = previous.Bytes; hasManualEdits = previous.Manual; document = XmlDocuments.LoadXmlBytes(currentBytes); inspection = new StylesheetInfo(document); }
     internal void MarkSaved() => savedBytes = currentBytes;
     internal string DescribeChanges()
-	{ XDocument original = XmlDocuments.LoadXmlBytes(sourceBytes); var changes = new List<string>(); if (autoSaved && !currentBytes.SequenceEqual(sourceBytes)) changes.Add("XSLT kodunda elle yapılan düzenlemeler");
+	{ XDocument original = XmlDocuments.LoadXmlBytes(sourceBytes); var changes = new List<string>(); if (hasManualEdits && !currentBytes.SequenceEqual(sourceBytes)) changes.Add("XSLT kodunda elle yapılan düzenlemeler");
 		if (!XNode.DeepEquals(ImageLoader.Find(original)?.GetElement(), ImageLoader.Find(document)?.GetElement())) changes.Add("Logo ve yerleşim");
 		ArchiveStampImage old = ArchiveStampImage.Detect(original), now = ArchiveStampImage.Detect(document);
 		// The stamp position is compared only when the image selection is unchanged and a
