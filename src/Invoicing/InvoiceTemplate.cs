@@ -6,11 +6,11 @@ namespace App.Invoicing
     {
         private readonly string id;
         private readonly string folderName;
-        private readonly string xsltFileName;
+        private readonly string kind;
         private readonly string documentType;
         private readonly string displayName;
         private readonly string paperSize;
-        private readonly string outputFileName;
+        private readonly string sampleFileName;
         private readonly string brand;
         private readonly bool paid;
         private readonly bool gib;
@@ -21,11 +21,11 @@ namespace App.Invoicing
         {
             id = (string)entry.Attribute("id");
             folderName = (string)entry.Attribute("folder");
-            xsltFileName = (string)entry.Attribute("kind");
+            kind = (string)entry.Attribute("kind");
             documentType = (string)entry.Attribute("documentType");
             displayName = (string)entry.Attribute("name");
             paperSize = (string)entry.Attribute("paper");
-            outputFileName = (string)entry.Attribute("sample");
+            sampleFileName = (string)entry.Attribute("sample");
             brand = (string)entry.Attribute("brand");
             paid = (bool)entry.Attribute("paid");
             gib = (bool)entry.Attribute("gib");
@@ -35,11 +35,11 @@ namespace App.Invoicing
 
         internal string GetId() => id;
         internal string GetFolderName() => folderName;
-        internal string GetXsltFileName() => xsltFileName;
+        internal string GetKind() => kind;
         internal string GetDocumentType() => documentType;
         internal string GetDisplayName() => displayName;
         internal string GetPaperSize() => paperSize;
-        internal string GetOutputFileName() => outputFileName;
+        internal string GetSampleFileName() => sampleFileName;
         internal string GetBrand() => brand;
         internal bool IsPaid() => paid;
         internal bool IsGib() => gib;

@@ -23,7 +23,7 @@ namespace App.Invoicing
         }
 
         internal static InvoiceTemplate[] Filter(string kind) =>
-            templates.Value.Where(template => kind == null || template.GetXsltFileName() == kind).ToArray();
+            templates.Value.Where(template => kind == null || template.GetKind() == kind).ToArray();
 
         internal static InvoiceTemplate[] GetAll() =>
             templates.Value.Where(template => LicenseManager.IsLicensed(template.GetFolderName())).ToArray();

@@ -332,7 +332,7 @@ internal sealed partial class TemplateEditorForm : Form
         TemplateDocument replacement=null; string currentKind=GetDocumentKind(document);
         if(currentKind!=null && currentKind!=kind)
         {
-            InvoiceTemplate match = TemplateCatalog.GetAll().FirstOrDefault(template=>template.GetXsltFileName()==kind);
+            InvoiceTemplate match = TemplateCatalog.GetAll().FirstOrDefault(template=>template.GetKind()==kind);
             if(match==null) throw new InvalidDataException("Bu belge türü için lisansınızda bir şablon bulunmuyor.");
             if(!ConfirmDiscard()) return;
             replacement=TemplateDocument.FromTemplate(match);
@@ -371,11 +371,11 @@ internal sealed partial class TemplateEditorForm : Form
     private void UseSampleDocument()
     {
         InvoiceTemplate sample = TemplateCatalog.FindSampleTemplate(document);
-        documentXml=TemplateCatalog.ReadResourceBytes(sample.GetOutputFileName()); documentKind=sample.GetXsltFileName();
+        documentXml=TemplateCatalog.ReadResourceBytes(sample.GetSampleFileName()); documentKind=sample.GetKind();
         documentLabel.Tag=sample;
         documentLabel.Text="Örnek · "+sample.GetDisplayName().Split('·')[0].Trim();
     }
-    private static string GetDocumentKind(TemplateDocument source) => source?.GetTemplate() != null ? source.GetTemplate().GetXsltFileName() : DocumentKind.ReadDocumentAttribute(source?.GetCurrentDocument());
+    private static string GetDocumentKind(TemplateDocument source) => source?.GetTemplate() != null ? source.GetTemplate().GetKind() : DocumentKind.ReadDocumentAttribute(source?.GetCurrentDocument());
     private void RequestPreview() { if (shown) _=RefreshPreviewAsync(); }
     private async Task RefreshPreviewAsync()
     {

@@ -14,7 +14,7 @@ namespace DradeVio.Tests
         public void Dispose() { TestLicense.Grant(); }
 
         private static string Render(byte[] xslt, InvoiceTemplate template) =>
-            Encoding.UTF8.GetString(XsltTransformer.Transform(xslt, TemplateCatalog.ReadResourceBytes(template.GetOutputFileName())));
+            Encoding.UTF8.GetString(XsltTransformer.Transform(xslt, TemplateCatalog.ReadResourceBytes(template.GetSampleFileName())));
 
         [Fact]
         public void GalleryFirstTemplateOpensWithItsSample()

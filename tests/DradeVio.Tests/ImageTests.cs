@@ -144,7 +144,7 @@ namespace DradeVio.Tests
         private static InvoiceTemplate Template(string id) => TemplateCatalog.GetAll().First(template => template.GetId() == id);
 
         private static string Render(TemplateDocument document, InvoiceTemplate sample) =>
-            Encoding.UTF8.GetString(XsltTransformer.Transform(document.GetCurrentBytes(), TemplateCatalog.ReadResourceBytes(sample.GetOutputFileName())));
+            Encoding.UTF8.GetString(XsltTransformer.Transform(document.GetCurrentBytes(), TemplateCatalog.ReadResourceBytes(sample.GetSampleFileName())));
 
         private static string LogoTag(string html) => Regex.Matches(html, "<img\\b[^>]*>").Cast<Match>().Single(match => match.Value.Contains("data-exslt-logo=\"true\"")).Value;
 

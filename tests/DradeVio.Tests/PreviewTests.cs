@@ -46,7 +46,7 @@ namespace DradeVio.Tests
         {
             InvoiceTemplate template = Fatura();
             byte[] html = XsltTransformer.Transform(TemplateDocument.FromTemplate(template).GetCurrentBytes(),
-                TemplateCatalog.ReadResourceBytes(template.GetOutputFileName()));
+                TemplateCatalog.ReadResourceBytes(template.GetSampleFileName()));
             WebViewPreviewer preview = CreatePreviewer();
             await preview.InitializeAsync();
             await preview.LoadHtmlAsync(html, false);
@@ -87,7 +87,7 @@ namespace DradeVio.Tests
             Assert.True(box.Success);
             Assert.InRange(double.Parse(box.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture), 594, 597);
             Assert.InRange(double.Parse(box.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), 419, 421);
-            string number = XDocument.Load(new MemoryStream(TemplateCatalog.ReadResourceBytes(Fatura().GetOutputFileName())))
+            string number = XDocument.Load(new MemoryStream(TemplateCatalog.ReadResourceBytes(Fatura().GetSampleFileName())))
                 .Root.Element(XmlDocuments.CommonBasicNamespace + "ID").Value;
             using (Process text = Process.Start(new ProcessStartInfo("pdftotext", "\"" + pdf + "\" -")
                 { UseShellExecute = false, RedirectStandardOutput = true }))
@@ -122,7 +122,7 @@ namespace DradeVio.Tests
             try
             {
                 InvoiceTemplate template = Fatura();
-                byte[] xml = TemplateCatalog.ReadResourceBytes(template.GetOutputFileName());
+                byte[] xml = TemplateCatalog.ReadResourceBytes(template.GetSampleFileName());
                 WebViewPreviewer preview = CreatePreviewer();
                 await preview.LoadHtmlAsync(XsltTransformer.Transform(TemplateDocument.FromTemplate(template).GetCurrentBytes(), xml), true);
                 preview.OpenInBrowser();
