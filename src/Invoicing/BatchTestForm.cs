@@ -23,8 +23,8 @@ namespace App.Invoicing
         private readonly Button ProblemButton;
         private readonly string SourceName;
         private readonly byte[] TemplateBytes;
-        private readonly string BaseUrl;
-        private readonly string SourceFormat;
+        private readonly string ExpectedKind;
+        private readonly string LocalDependencyDirectory;
         private CancellationTokenSource? TestCancellation;
         private bool ClosePending;
         private string? SelectedXmlPath;
@@ -34,13 +34,13 @@ namespace App.Invoicing
             string sourceLabel,
             bool hasPendingEdits,
             byte[] templateBytes,
-            string baseUrl,
-            string sourceFormat)
+            string expectedKind,
+            string localDependencyDirectory)
         {
             SourceName = sourceName;
             TemplateBytes = templateBytes;
-            BaseUrl = baseUrl;
-            SourceFormat = sourceFormat;
+            ExpectedKind = expectedKind;
+            LocalDependencyDirectory = localDependencyDirectory;
             Text = "Birden fazla faturayla şablon testi";
             Name = "BatchTestForm";
             Icon = AppInfo.GetIcon();
@@ -120,7 +120,7 @@ namespace App.Invoicing
             RefreshSummary();
             UpdateControls();
         }
-        internal string? GetLastMessage() => SelectedXmlPath;
+        internal string? GetSelectedXmlPath() => SelectedXmlPath;
         internal XsltError? GetSelectedResult() => SelectedResult;
         private static Control ButtonRow(params Button[] buttons)
         {
@@ -191,7 +191,7 @@ namespace App.Invoicing
                     currentRow = row;
                     SetRow(row, "Test ediliyor…", "");
                     var state = RowState(row);
-                    var result = await InvoiceConverter.ConvertAsync(TemplateBytes, state.GetFilePath(), BaseUrl, SourceFormat, cancellation.Token);
+                    var result = await InvoiceConverter.ConvertAsync(TemplateBytes, state.GetFilePath(), ExpectedKind, LocalDependencyDirectory, cancellation.Token);
                     state.SetResult(result);
                     state.SetCompleted(true);
                     if (state.GetResult() is null)

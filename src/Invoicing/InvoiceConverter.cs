@@ -10,7 +10,7 @@ namespace App.Invoicing
 {
     internal static class InvoiceConverter
     {
-        internal static async Task<XsltError> ConvertAsync(byte[] templateBytes, string documentXml, string expectedType, string parameter, CancellationToken cancellation)
+        internal static async Task<XsltError> ConvertAsync(byte[] templateBytes, string documentXml, string expectedType, string localDependencyDirectory, CancellationToken cancellation)
         {
             var stage = XsltStage.DocumentXml;
             try
@@ -24,7 +24,7 @@ namespace App.Invoicing
                 }, cancellation).ConfigureAwait(false);
 
                 stage = XsltStage.Transform;
-                byte[] output = await XsltTransformer.TransformAsync(templateBytes, document, parameter, cancellation).ConfigureAwait(false);
+                byte[] output = await XsltTransformer.TransformAsync(templateBytes, document, localDependencyDirectory, cancellation).ConfigureAwait(false);
                 cancellation.ThrowIfCancellationRequested();
 
                 string text = output == null ? "" : XsltTransformer.OutputEncoding.GetString(output).TrimStart('\uFEFF');

@@ -353,12 +353,12 @@ internal sealed partial class TemplateEditorForm : Form
             if (result == DialogResult.OK)
             {
                 documentTabs.SelectedTab = previewTab;
-                LoadDocument(dialog.GetLastMessage());
+                LoadDocument(dialog.GetSelectedXmlPath());
                 return;
             }
             if (result == DialogResult.Retry)
             {
-                string name = Path.GetFileName(dialog.GetLastMessage());
+                string name = Path.GetFileName(dialog.GetSelectedXmlPath());
                 string location = dialog.GetSelectedResult().Stage == XsltStage.DocumentXml ? name : document.GetFileName();
                 ShowProblem(dialog.GetSelectedResult(), "Toplu test · " + name, location, xslt, false);
                 documentTabs.SelectedTab = problemsTab;
