@@ -31,31 +31,31 @@ namespace App.Invoicing
             {
                 using (var workingDirectory = new TempWorkspace())
                 {
-                    string path = Path.Combine(workingDirectory.GetPath(), "style.xslt"),
-                        inputPath = Path.Combine(workingDirectory.GetPath(), "invoice.xml"),
-                        outputPath = Path.Combine(workingDirectory.GetPath(), "invoice.html"),
-                        errorPath = Path.Combine(workingDirectory.GetPath(), "error.txt");
+                    string path = Path.Combine(workingDirectory.GetPath(), DiagnosticReport.StylesheetFileName),
+                        inputPath = Path.Combine(workingDirectory.GetPath(), DiagnosticReport.InvoiceFileName),
+                        outputPath = Path.Combine(workingDirectory.GetPath(), DiagnosticReport.HtmlFileName),
+                        errorPath = Path.Combine(workingDirectory.GetPath(), DiagnosticReport.ErrorFileName);
                     File.WriteAllBytes(path, xslt);
                     if (localDependencyDirectory != null)
                     {
-                        File.WriteAllText(Path.Combine(workingDirectory.GetPath(), "local-stylesheet-folder.txt"), localDependencyDirectory, OutputEncoding);
+                        File.WriteAllText(Path.Combine(workingDirectory.GetPath(), DiagnosticReport.LocalStylesheetFileName), localDependencyDirectory, OutputEncoding);
                     }
                     if (xml != null) File.WriteAllBytes(inputPath, xml);
                     cancellation.ThrowIfCancellationRequested();
-                    bool portable = HasExXslTBinding(xslt);
-                    using (var process = Process.Start(Start(workingDirectory.GetPath(), portable)))
+                    bool useSaxonWorker = DeclaresXslt2Or3(xslt);
+                    using (var process = Process.Start(Start(workingDirectory.GetPath(), useSaxonWorker)))
                     {
                         if (process == null)
                             throw new InvalidOperationException("Dönüşüm işlemi başlatılamadı.");
                         WaitForExit(process, cancellation);
-                        if (!portable && process.ExitCode == 3)
+                        if (!useSaxonWorker && process.ExitCode == 3)
                             throw new InvalidDataException("Dönüşüm için geçerli bir DradeVio lisansı gerekiyor.");
                         if (process.ExitCode != 0)
                         {
                             var error = new InvalidDataException(File.Exists(errorPath)
                                 ? File.ReadAllText(errorPath, OutputEncoding)
                                 : "XSLT dönüşümü beklenmedik şekilde durdu.");
-                            string diagnostic = Path.Combine(workingDirectory.GetPath(), "diagnostic.xml");
+                            string diagnostic = Path.Combine(workingDirectory.GetPath(), DiagnosticReport.DiagnosticFileName);
                             if (File.Exists(diagnostic))
                             {
                                 try { XsltError.FromXml(diagnostic, error.Message).AttachTo(error); }
@@ -73,7 +73,7 @@ namespace App.Invoicing
             }, cancellation);
         }
 
-        static bool HasExXslTBinding(byte[] xslt)
+        static bool DeclaresXslt2Or3(byte[] xslt)
         {
             using (var source = new MemoryStream(xslt, writable: false))
             using (var reader = XmlDocuments.CreateReader(source, ""))
@@ -88,19 +88,19 @@ namespace App.Invoicing
             }
         }
 
-        static ProcessStartInfo Start(string workingDirectory, bool outOfProcess)
+        static ProcessStartInfo Start(string workingDirectory, bool useSaxonWorker)
         {
-            string executable = outOfProcess ? Path.Combine(DeploymentDirectory.Value, WorkerExecutable) : Application.ExecutablePath;
+            string executable = useSaxonWorker ? Path.Combine(DeploymentDirectory.Value, WorkerExecutable) : Application.ExecutablePath;
             var startInfo = new ProcessStartInfo(executable)
             {
-                Arguments = outOfProcess
+                Arguments = useSaxonWorker
                     ? Quote(workingDirectory)
                     : "--render-worker " + Quote(workingDirectory),
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            if (outOfProcess)
+            if (useSaxonWorker)
             {
                 startInfo.EnvironmentVariables.Clear();
                 startInfo.EnvironmentVariables["SystemRoot"] = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
@@ -133,21 +133,21 @@ namespace App.Invoicing
         {
             try
             {
-                var xslt = XmlDocuments.ReadFileBytes(Path.Combine(workingDirectory, "style.xslt"));
-                string inputPath = Path.Combine(workingDirectory, "invoice.xml");
-                string localDependencies = Path.Combine(workingDirectory, "local-stylesheet-folder.txt");
+                var xslt = XmlDocuments.ReadFileBytes(Path.Combine(workingDirectory, DiagnosticReport.StylesheetFileName));
+                string inputPath = Path.Combine(workingDirectory, DiagnosticReport.InvoiceFileName);
+                string localDependencies = Path.Combine(workingDirectory, DiagnosticReport.LocalStylesheetFileName);
                 var output = Transform(xslt, File.Exists(inputPath) ? XmlDocuments.ReadFileBytes(inputPath) : null,
                     File.Exists(localDependencies) ? File.ReadAllText(localDependencies, OutputEncoding) : null);
                 if (output != null)
-                    File.WriteAllBytes(Path.Combine(workingDirectory, "invoice.html"), output);
+                    File.WriteAllBytes(Path.Combine(workingDirectory, DiagnosticReport.HtmlFileName), output);
                 return 0;
             }
             catch (Exception exception)
             {
                 EditorLog.WriteLog("", exception);
                 var diagnostic = XsltError.FromException(exception, XsltStage.Transform, false, null, null);
-                File.WriteAllText(Path.Combine(workingDirectory, "error.txt"), diagnostic.Message, OutputEncoding);
-                try { diagnostic.WriteLog(Path.Combine(workingDirectory, "diagnostic.xml")); }
+                File.WriteAllText(Path.Combine(workingDirectory, DiagnosticReport.ErrorFileName), diagnostic.Message, OutputEncoding);
+                try { diagnostic.WriteLog(Path.Combine(workingDirectory, DiagnosticReport.DiagnosticFileName)); }
                 catch (Exception saveException) when (saveException is IOException || saveException is UnauthorizedAccessException
                     || saveException is ArgumentException || saveException is XmlException)
                 { EditorLog.WriteLog("", saveException); }
@@ -158,14 +158,14 @@ namespace App.Invoicing
         internal static byte[] Transform(byte[] xslt, byte[] xml, string localDependencyFolder = null)
         {
             XsltStage stage = XsltStage.XmlStructure;
-            bool stageByContract = true;
+            bool isEditorDocument = true;
             string baseUri = null;
             try
             {
-                var prepared = PrepareStylesheet(xslt, out var document, false);
-                stageByContract = prepared == xslt;
+                var prepared = PrepareStylesheet(xslt, out var info, false);
+                isEditorDocument = prepared == xslt;
                 stage = XsltStage.Dependency;
-                if (document.GetHasIncludes() && localDependencyFolder == null)
+                if (info.GetHasIncludes() && localDependencyFolder == null)
                     throw new InvalidDataException("XSLT include/import erişimi kapalı. Yerel bağımlılıklar için Genel Ayarlar'ı kullanın.");
                 var localResolver = localDependencyFolder == null
                     ? null : new LocalFileResolver(localDependencyFolder);
@@ -191,14 +191,14 @@ namespace App.Invoicing
             }
             catch (Exception exception)
             {
-                XsltError.FromException(exception, stage, stageByContract, baseUri, null).AttachTo(exception);
+                XsltError.FromException(exception, stage, isEditorDocument, baseUri, null).AttachTo(exception);
                 throw;
             }
         }
 
         private sealed class LimitedStream : MemoryStream
         {
-            const long OutputLimit = 25165824;
+            const long OutputLimit = 24 * 1024 * 1024;
 
             public override void Write(byte[] buffer, int offset, int count)
             {
@@ -208,20 +208,19 @@ namespace App.Invoicing
             }
         }
 
-        internal static byte[] PrepareStylesheet(byte[] xslt, out StylesheetInfo document, bool allowExPath = false)
+        internal static byte[] PrepareStylesheet(byte[] xslt, out StylesheetInfo info, bool allowXslt2 = false)
         {
             var xdocument = XmlDocuments.LoadXmlBytes(xslt);
-            var source = new StylesheetInfo(xdocument);
-            document = source;
-            if (!source.IsVersionAtMostThree() || source.IsXslt2Or3Version() && !(allowExPath && source.IsXslt2Version()))
+            info = new StylesheetInfo(xdocument);
+            if (!info.IsVersionAtMostThree() || info.IsXslt2Or3Version() && !(allowXslt2 && info.IsXslt2Version()))
             {
-                var exception = new InvalidDataException("XSLT " + source.GetVersion() + " bu dönüşüm motoruyla çalıştırılamıyor. Desteklenen sürümler 1.0, 2.0 ve 3.0.");
+                var exception = new InvalidDataException("XSLT " + info.GetVersion() + " bu dönüşüm motoruyla çalıştırılamıyor. Desteklenen sürümler 1.0, 2.0 ve 3.0.");
                 XsltError.FromException(exception, XsltStage.VersionCompatibility, false, null, null).AttachTo(exception);
                 throw exception;
             }
-            if (source.GetHasInlineScript())
+            if (info.GetHasInlineScript())
                 throw new InvalidDataException("XSLT içindeki .NET betikleri güvenli dönüşüm modunda çalıştırılmaz.");
-            if (!source.IsXslt2Or3Version())
+            if (!info.IsXslt2Or3Version())
                 return xslt;
 
             xdocument.Root.SetAttributeValue(XNamespace.None + "version", "1.0");
