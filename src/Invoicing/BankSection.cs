@@ -68,14 +68,14 @@ namespace App.Invoicing
 
         internal AccountGroup ReadConfig()
         {
-            var form = new AccountGroup();
-            form.IsActive = chooseElement != null;
-            form.Title = (string?)selectElement.Attribute("select");
-            form.Accounts =
+            var settings = new AccountGroup();
+            settings.IsManual = chooseElement != null;
+            settings.XPath = (string?)selectElement.Attribute("select");
+            settings.Accounts =
                 chooseElement?.Element(Xsl + "otherwise")?.Descendants()
                     .Where(r => (string?)r.Attribute("data-exslt-bank-row") == "true")
                     .Select(AccountFromRow).ToList() ?? [];
-            return form;
+            return settings;
         }
 
         internal string ValidateXPath(string text)
@@ -93,22 +93,22 @@ namespace App.Invoicing
             return value;
         }
 
-        internal void ApplyBankSection(AccountGroup form)
+        internal void ApplyBankSection(AccountGroup settings)
         {
-            string xpath = ValidateXPath(form.Title);
-            if (form.IsActive)
+            string xpath = ValidateXPath(settings.XPath);
+            if (settings.IsManual)
             {
-                if (form.Accounts.Count == 0 || form.Accounts.Count > 100)
+                if (settings.Accounts.Count == 0 || settings.Accounts.Count > 100)
                     throw new InvalidDataException("1–100 banka hesabı girin.");
-                for (int i = 0; i < form.Accounts.Count; i++)
-                    form.Accounts[i].ValidateRow(i + 1);
+                for (int i = 0; i < settings.Accounts.Count; i++)
+                    settings.Accounts[i].ValidateRow(i + 1);
             }
             selectElement.SetAttributeValue("select", xpath);
-            if (!form.IsActive) { chooseElement?.ReplaceWith(new XElement(contentElement)); return; }
+            if (!settings.IsManual) { chooseElement?.ReplaceWith(new XElement(contentElement)); return; }
             var elementName = contentElement.Elements().First(n => (string?)n.Attribute("data-role") == "bank-details")
                 .Name;
             var ns = elementName.Namespace;
-            var rows = form.Accounts
+            var rows = settings.Accounts
                 .Select(row => Row(ns, row));
             var table = new XElement(ns + "table",
                 new XAttribute("aria-label", "Banka Bilgileri"),

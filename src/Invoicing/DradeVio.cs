@@ -349,33 +349,33 @@ namespace App.Invoicing
 	}
 	internal sealed class AccountGroup
 	{
-		private bool isActive;
+		private bool isManual;
 
-		private string title;
+		private string xpath;
 
 		private List<BankAccount> accounts = new List<BankAccount>();
 
-		public bool IsActive
+		public bool IsManual
 		{
 			get
 			{
-				return isActive;
+				return isManual;
 			}
 			set
 			{
-				isActive = value;
+				isManual = value;
 			}
 		}
 
-		public string Title
+		public string XPath
 		{
 			get
 			{
-				return title;
+				return xpath;
 			}
 			set
 			{
-				title = value;
+				xpath = value;
 			}
 		}
 

@@ -953,7 +953,7 @@ internal sealed partial class TemplateEditorForm : Form
         if(!keepLogo || !logoDirty) RefreshLogo();
         RefreshSignature();
         if(!keepBank){
-            AccountGroup bank=BankSection.FindBankSection(document.GetCurrentDocument())?.ReadConfig();bankMessage.Text=bank!=null?(bank.IsActive?"Sabit hesap tablosunda diğer alanlar için yatay kaydırın.":"Hesap bilgileri belge XML’inden okunur."):(canAddBankTable?"Belge XML’inden okunan bir banka tablosu ekleyebilirsiniz.":"Bu şablonda banka tablosu eklenebilecek bir alan bulunamadı.");bankSource.SelectedIndex=bank?.IsActive==true?1:0;bankXPath.Text=bank?.Title??"";bankGrid.Rows.Clear();if(bank!=null)foreach(BankAccount account in bank.Accounts) bankGrid.Rows.Add(ToRow(account));
+            AccountGroup bank=BankSection.FindBankSection(document.GetCurrentDocument())?.ReadConfig();bankMessage.Text=bank!=null?(bank.IsManual?"Sabit hesap tablosunda diğer alanlar için yatay kaydırın.":"Hesap bilgileri belge XML’inden okunur."):(canAddBankTable?"Belge XML’inden okunan bir banka tablosu ekleyebilirsiniz.":"Bu şablonda banka tablosu eklenebilecek bir alan bulunamadı.");bankSource.SelectedIndex=bank?.IsManual==true?1:0;bankXPath.Text=bank?.XPath??"";bankGrid.Rows.Clear();if(bank!=null)foreach(BankAccount account in bank.Accounts) bankGrid.Rows.Add(ToRow(account));
             UpdateBankSource();bankDirty=false;
         }
         colorMessage.Text=info.GetHasColorPalette()?"Renk seçtiğinizde değişiklik önizlemeye uygulanır.":"Bu şablonda tanımlı renk alanı bulunamadı.";
@@ -1102,10 +1102,10 @@ internal sealed partial class TemplateEditorForm : Form
         AccountGroup settings=ReadBankSettings();
         document.ApplyEdit(xml=>BankSection.FindBankSection(xml).ApplyBankSection(settings));
         bankDirty=false;
-        bankMessage.Text=settings.IsActive ? settings.Accounts.Count+" sabit hesap uygulandı." : "Banka bilgileri fatura XML'inden okunuyor.";
+        bankMessage.Text=settings.IsManual ? settings.Accounts.Count+" sabit hesap uygulandı." : "Banka bilgileri fatura XML'inden okunuyor.";
         UpdateCommands();RequestPreview();
     },bankMessage);
-    private AccountGroup ReadBankSettings(){bankGrid.EndEdit();AccountGroup settings=new AccountGroup{IsActive=bankSource.SelectedIndex==1,Title=bankXPath.Text};if(settings.IsActive)settings.Accounts=bankGrid.Rows.Cast<DataGridViewRow>().Select(ToAccount).ToList();return settings;}
+    private AccountGroup ReadBankSettings(){bankGrid.EndEdit();AccountGroup settings=new AccountGroup{IsManual=bankSource.SelectedIndex==1,XPath=bankXPath.Text};if(settings.IsManual)settings.Accounts=bankGrid.Rows.Cast<DataGridViewRow>().Select(ToAccount).ToList();return settings;}
     private static BankAccount ToAccount(DataGridViewRow row)
     {
         string[] values=row.Cells.Cast<DataGridViewCell>().Select(cell=>Convert.ToString(cell.Value)).ToArray();

@@ -101,7 +101,7 @@ namespace DradeVio.Tests
             {
                 ImageLoader.Find(xml).Apply(new LogoSettings { ImageData = image, Width = 180, Height = 60, KeepAspectRatio = false, Alignment = "right" });
                 BankSection bank = BankSection.FindBankSection(xml);
-                bank.ApplyBankSection(new AccountGroup { IsActive = true, Title = bank.ReadConfig().Title, Accounts = { new BankAccount { BankName = "Örnek Bankası", Branch = "Merkez", Iban = Iban, Currency = "TRY" } } });
+                bank.ApplyBankSection(new AccountGroup { IsManual = true, XPath = bank.ReadConfig().XPath, Accounts = { new BankAccount { BankName = "Örnek Bankası", Branch = "Merkez", Iban = Iban, Currency = "TRY" } } });
                 ThemeStyler.ApplyPalette(xml, colors);
                 FontFamilyStyle.SetFontFamily(xml, "DejaVu Sans");
             });
