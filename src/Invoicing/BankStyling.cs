@@ -10,7 +10,7 @@ namespace App.Invoicing
         private const string Styles =
             "\n[data-role=\"bank-details\"] { max-width: 800px; margin-top: 12px; }\n[data-role=\"bank-details\"] h2 { margin: 0 0 5px; font-size: 1em; }\n[data-role=\"bank-details\"] table { width: 100%; border-collapse: collapse; }\n[data-role=\"bank-details\"] th, [data-role=\"bank-details\"] td {\n    padding: 4px 6px; text-align: left; border-bottom: 1px solid #d5e1e8; overflow-wrap: anywhere;\n}";
         private static readonly XNamespace html =
-            (XNamespace)"http://www.w3.org/1999/xhtml";
+            "http://www.w3.org/1999/xhtml";
 
         internal static bool HasSingleBankTarget(XDocument template)
         {
@@ -19,7 +19,7 @@ namespace App.Invoicing
                 && (string?) e.Attribute("name") == "bankAccounts");
         }
 
-        internal static ImageLoader[] GetTemplateSections(XDocument template)
+        internal static ImageLoader[] FindBankImageCandidates(XDocument template)
         {
             var body = FindBody(template);
             if (body == null)
@@ -45,7 +45,7 @@ namespace App.Invoicing
             XElement? image = null;
             if (index.HasValue)
             {
-                var all = GetTemplateSections(template);
+                var all = FindBankImageCandidates(template);
                 if (index.Value < 0 || index.Value >= all.Length)
                     throw new InvalidDataException("Seçilen banka görseli şablonda bulunamadı.");
                 image = all[index.Value].GetElement();

@@ -45,9 +45,9 @@ namespace App.Invoicing
         {
             // The same bytes that were parsed to detect the kind are returned, so callers keep the
             // exact file content.
-            byte[] array = XmlDocuments.ReadFileBytes(path);
-            kind = DetectDocumentKind(XmlDocuments.LoadXmlBytes(array));
-            return array;
+            byte[] bytes = XmlDocuments.ReadFileBytes(path);
+            kind = DetectDocumentKind(XmlDocuments.LoadXmlBytes(bytes));
+            return bytes;
         }
 
         internal static string DetectDocumentKind(XDocument document)

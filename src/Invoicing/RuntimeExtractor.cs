@@ -20,12 +20,12 @@ namespace App.Invoicing
             // hex hashes, so any content change yields a new folder.
             var hash = files.Length == 1 ?
                 files[0].hash :
-                ComputeHash(Encoding.ASCII.GetBytes(string.Join("-", files.Select(@file => @file.hash))));
+                ComputeHash(Encoding.ASCII.GetBytes(string.Join("-", files.Select(file => file.hash))));
             var dir = Path.Combine(baseDirectory, "Runtime", hash);
 
             Directory.CreateDirectory(dir);
-            foreach (var @file in files)
-                WriteComponent(Path.Combine(dir, @file.name), @file.bytes, @file.hash);
+            foreach (var file in files)
+                WriteComponent(Path.Combine(dir, file.name), file.bytes, file.hash);
 
             return dir;
         }

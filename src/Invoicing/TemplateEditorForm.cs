@@ -948,7 +948,7 @@ internal sealed partial class TemplateEditorForm : Form
         string templateType=document.IsFromLibrary() ? "GİB örneğinden kopya" : document.GetTemplate()==null ? "Harici şablon" : "Dahili şablon";
         string pageSize=document.FindPaperSize()??"Kâğıt boyutu belirtilmemiş";
         templateInfo.Text = document.GetFileName()+"\n"+templateType+" · "+pageSize+(brand==null?"":" · "+brand)+"\nXSLT "+info.GetVersion()+((document.GetTemplate()?.IsPaid() ?? false) ? " · Ücretli" : "")+(info.IsXslt2Or3Version() ? " · SaxonCS-HE" : "")+(document.GetTemplate()==null?"":" · "+document.GetTemplate().GetDocumentType()+" · v"+document.GetTemplate().GetUblVersion()+"\n"+document.GetTemplate().GetDescription())+"\n"+(editable.Length==0?"Otomatik düzenleme alanı bulunamadı.":"Düzenlenebilir: "+string.Join(", ", editable))+"\n"+dependencyText;
-        logoPanel.Enabled=info.GetHasLogo(); bankPanel.Enabled=bankPanel.Visible=info.GetHasBankInfo();bool canAddBankTable=info.IsVersionAtMostThree()&&BankStyling.HasSingleBankTarget(document.GetCurrentDocument());addBankTableButton.Visible=canAddBankTable;replaceBankImageButton.Visible=canAddBankTable&&BankStyling.GetTemplateSections(document.GetCurrentDocument()).Length!=0;
+        logoPanel.Enabled=info.GetHasLogo(); bankPanel.Enabled=bankPanel.Visible=info.GetHasBankInfo();bool canAddBankTable=info.IsVersionAtMostThree()&&BankStyling.HasSingleBankTarget(document.GetCurrentDocument());addBankTableButton.Visible=canAddBankTable;replaceBankImageButton.Visible=canAddBankTable&&BankStyling.FindBankImageCandidates(document.GetCurrentDocument()).Length!=0;
         colorPanel.Enabled=info.GetHasColorPalette();
         if(!keepLogo || !logoDirty) RefreshLogo();
         RefreshSignature();
@@ -1086,7 +1086,7 @@ internal sealed partial class TemplateEditorForm : Form
     },bankMessage);
     private void ReplaceBankImage() => Run(() =>
     {
-        (int Index, EmbeddedImage Image)[] candidates=BankStyling.GetTemplateSections(document.GetCurrentDocument()).Select((candidate,index)=>(Index: index, Image: EmbeddedImage.FromDataUri("Belgedeki görsel " + (index + 1), candidate.ReadSettings().ImageData))).Where(candidate=>candidate.Image!=null).ToArray();
+        (int Index, EmbeddedImage Image)[] candidates=BankStyling.FindBankImageCandidates(document.GetCurrentDocument()).Select((candidate,index)=>(Index: index, Image: EmbeddedImage.FromDataUri("Belgedeki görsel " + (index + 1), candidate.ReadSettings().ImageData))).Where(candidate=>candidate.Image!=null).ToArray();
         if(candidates.Length==0)throw new InvalidDataException("Değiştirilebilecek gömülü görsel bulunamadı.");
         EmbeddedImage selected=ChooseImage(candidates.Select(candidate=>candidate.Image).ToArray(),"Banka tablosuyla değiştir","Banka bilgisi görselini seç");
         if(selected!=null) InsertBankTable(candidates.Single(candidate=>ReferenceEquals(candidate.Image,selected)).Index);

@@ -21,13 +21,13 @@ namespace App.Invoicing
         {
             return Enumerable.Range(0, ColorLabels.Length)
                 .Select(index => (string?)FindPaletteElement(document)?.Attribute("data-exslt-color-" + index))
-                .Select(color => Color(color) ? color : null)
+                .Select(color => IsValidColor(color) ? color : null)
                 .ToArray()!;
         }
         internal static void ApplyPalette(XDocument document, string[] colors)
         {
             var style = FindPaletteElement(document) ?? throw new InvalidDataException("Renk alanı desteklenmiyor.");
-            if (colors.Length != ColorLabels.Length || colors.Any(color => !Color(color))) throw new InvalidDataException("Renkler #RRGGBB biçiminde olmalı.");
+            if (colors.Length != ColorLabels.Length || colors.Any(color => !IsValidColor(color))) throw new InvalidDataException("Renkler #RRGGBB biçiminde olmalı.");
             for (int index = 0; index < colors.Length; index++)
                 style.SetAttributeValue("data-exslt-color-" + index, colors[index]);
             string[][] targets =
@@ -56,7 +56,7 @@ namespace App.Invoicing
                 .Where(rule => rule is not null);
             style.ReplaceNodes(new XCData(string.Join(Environment.NewLine, rules)));
         }
-        private static bool Color(string? value) => value is null || Regex.IsMatch(value, "^#[0-9a-fA-F]{6}$");
+        private static bool IsValidColor(string? value) => value is null || Regex.IsMatch(value, "^#[0-9a-fA-F]{6}$");
         private static bool IsPaletteStyle(XElement element) =>
             element.Name.LocalName == "style" &&
             element.Name.Namespace != XmlDocuments.XslNamespace &&

@@ -83,7 +83,7 @@ namespace DradeVio.Tests
             TemplateDocument document = TemplateDocument.FromFile(WriteTemplate(
                 "<img src='" + image + "' alt='Logo' data-exslt-logo='true'/><img src='" + image + "' alt='Banka'/>" +
                 "<table class='lineitems'><tr><td>Satır</td></tr></table><img src='" + image + "' alt='Alt bilgi'/>"));
-            Assert.Equal(new[] { "Banka" }, BankStyling.GetTemplateSections(document.GetCurrentDocument()).Select(section => (string)section.GetElement().Attribute("alt")));
+            Assert.Equal(new[] { "Banka" }, BankStyling.FindBankImageCandidates(document.GetCurrentDocument()).Select(section => (string)section.GetElement().Attribute("alt")));
 
             document.ApplyEdit(xml => BankStyling.InsertInto(xml, 0));
             Assert.NotNull(BankSection.FindBankSection(document.GetCurrentDocument()));
