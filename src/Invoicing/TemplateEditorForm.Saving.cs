@@ -35,7 +35,7 @@ internal sealed partial class TemplateEditorForm
             if (PathComparer.IsSamePath(document.GetFilePath(), target)) throw new InvalidOperationException("Kaynak dosyayı korumak için farklı bir ad seçin.");
             ApplyPendingChanges(); byte[] existing = File.Exists(target) ? XmlDocuments.ReadFileBytes(target) : null;
             string overwriteWarning = existing == null ? "" : "\n\nSeçilen çıktı dosyasının üzerine yazılacak.";
-            if (!Confirm("XSLT kaydet", TemplateSaver.ParameterHint(document) + overwriteWarning, "Doğrula ve kaydet")) return;
+            if (!Confirm("XSLT kaydet", TemplateSaver.DescribeSave(document) + overwriteWarning, "Doğrula ve kaydet")) return;
             busy = true; SetControlsEnabled(false); SetStatus("");
             await saver.SaveAsync(document, target, documentXml, existing, GetLocalLinkFolder());
             savePath = target; document.MarkSaved(); ClearProblem(); SetStatus("XSLT kaydedildi · " + Path.GetFileName(target));

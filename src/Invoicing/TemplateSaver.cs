@@ -7,36 +7,36 @@ namespace App.Invoicing
 {
     internal sealed class TemplateSaver
     {
-        internal static string ParameterHint(TemplateDocument tab)
+        internal static string DescribeSave(TemplateDocument document)
         {
-            var dependencies = tab.GetStyleSheetInfo().GetExternalReferences();
+            var dependencies = document.GetStyleSheetInfo().GetExternalReferences();
             string sources = dependencies.Length == 0
                 ? "Bağımsız XSLT · dış bağımlılık tespit edilmedi."
                 : "Dış bağımlılıklar · bağımsız kullanım doğrulanamadı." + "\n" + string.Join("\n", dependencies);
-            return tab.DescribeChanges() + "\n\n" + sources;
+            return document.DescribeChanges() + "\n\n" + sources;
         }
 
-        internal async Task SaveAsync(TemplateDocument tab, string path, byte[] replacementInput, byte[] baseline, string localFolder = null)
+        internal async Task SaveAsync(TemplateDocument document, string path, byte[] documentXml, byte[] baseline, string localFolder = null)
         {
             LicenseManager.EnsureLicensed();
-            path = ValidateOutputPath(tab.GetFilePath(), path);
-            if (tab.IsFromLibrary() && baseline != null)
+            path = ValidateOutputPath(document.GetFilePath(), path);
+            if (document.IsFromLibrary() && baseline != null)
             {
                 if (TemplateCatalog.Filter(null).Where(template => template.IsGib())
                     .Any(template => baseline.SequenceEqual(TemplateCatalog.ReadResourceBytes(template.GetId() + ".xslt"))))
                     throw new InvalidOperationException("Özgün GİB örneğini korumak için farklı bir dosya adı seçin.");
             }
             string directory = Path.GetDirectoryName(path);
-            if (tab.GetStyleSheetInfo().GetHasIncludes()
+            if (document.GetStyleSheetInfo().GetHasIncludes()
                 && localFolder != null
                 && !string.Equals(Path.GetFullPath(localFolder), directory, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Göreli XSLT bağlantılarını korumak için çıktıyı kaynak klasöründe farklı adla kaydedin.");
             string temporaryInput = TemporaryPath(path);
             try
             {
-                File.WriteAllBytes(temporaryInput, tab.GetCurrentBytes());
-                await XsltTransformer.TransformAsync(XmlDocuments.ReadFileBytes(temporaryInput), replacementInput, localFolder);
-                Write(temporaryInput, tab.GetFilePath(), path, baseline);
+                File.WriteAllBytes(temporaryInput, document.GetCurrentBytes());
+                await XsltTransformer.TransformAsync(XmlDocuments.ReadFileBytes(temporaryInput), documentXml, localFolder);
+                Write(temporaryInput, document.GetFilePath(), path, baseline);
             }
             finally
             {
