@@ -19,7 +19,6 @@ namespace App.Invoicing {
 using DradeVio;
 
 internal sealed class ProfileStore {
- internal static readonly string DefaultProfile = AppPaths.EditorDataFolder;
  private static readonly XmlSerializer Serializer = new XmlSerializer(typeof(EditorProfile));
  private readonly string folder;
  internal ProfileStore(string root) => folder = Path.Combine(root, "Profiles");
@@ -83,7 +82,7 @@ internal sealed class PageLayout { private const double MillimetersPerInch = 25.
  private static bool MatchesSize(double shortEdge,double longEdge,double expectedShort,double expectedLong)=>Math.Abs(shortEdge-expectedShort)<.5 && Math.Abs(longEdge-expectedLong)<.5; private static bool FitsMargins(double first,double second,double available)=>first>=0&&second>=0&&first+second<available; private static string FormatMillimeters(double value)=>value.ToString("0.##",System.Globalization.CultureInfo.InvariantCulture)+"mm"; private static double ParseLength(string text){var match=System.Text.RegularExpressions.Regex.Match(text??"","^\\s*(\\d+(?:\\.\\d+)?|\\.\\d+)\\s*(mm|cm|in|pt|pc|px|q)?\\s*$"); if(!match.Success||!double.TryParse(match.Groups[1].Value,System.Globalization.NumberStyles.AllowDecimalPoint,System.Globalization.CultureInfo.InvariantCulture,out var n)||double.IsInfinity(n))return 0; var unit=match.Groups[2].Value; return unit=="mm"?n:unit=="cm"?n*10:unit=="in"?n*25.4:unit=="pt"?n*25.4/72:unit=="pc"?n*25.4/6:unit=="q"?n/4:unit=="px"?n*25.4/96:0; }
 }
 internal sealed class PrintDialogForm : Form { private readonly ComboBox paperBox,orientationBox; private readonly NumericUpDown topBox,rightBox,bottomBox,leftBox,copiesBox; private readonly TextBox pageRangeBox; private PageLayout layout; private readonly Label statusLabel;
- internal PageLayout Layout { get=>layout; private set=>layout=value; }
+ internal PageLayout SelectedLayout { get=>layout; private set=>layout=value; }
  internal PrintDialogForm(PageLayout layout,bool print){Text=print?"Yazdır":"PDF kaydet";Name="PrintDialog";Icon=AppInfo.GetIcon();Font=new System.Drawing.Font("Segoe UI",9F);BackColor=System.Drawing.Color.White;FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=MinimizeBox=ShowInTaskbar=false;StartPosition=FormStartPosition.CenterParent;AutoSize=true;AutoSizeMode=AutoSizeMode.GrowAndShrink;Padding=new Padding(12);
   var printers=System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().ToArray();printerBox=CreateComboBox("PrinterName",printers);printerBox.Width=282;printerBox.SelectedItem=printers.Length==0?null:new System.Drawing.Printing.PrinterSettings().PrinterName;if(printerBox.SelectedIndex<0&&printers.Length!=0)printerBox.SelectedIndex=0;
   copiesBox=new NumericUpDown{Name="Copies",Minimum=1,Maximum=99,Value=1,Width=78};pageRangeBox=new TextBox{Name="PageRange",Width=102};paperBox=CreateComboBox("PaperSize","A4","A5");orientationBox=CreateComboBox("Orientation","Dikey","Yatay");
@@ -93,7 +92,7 @@ internal sealed class PrintDialogForm : Form { private readonly ComboBox paperBo
   AddField(table,"Kâğıt",paperBox,row,0);AddField(table,"Yön",orientationBox,row++,2);AddField(table,"Üst (mm)",topBox,row,0);AddField(table,"Sağ (mm)",rightBox,row++,2);AddField(table,"Alt (mm)",bottomBox,row,0);AddField(table,"Sol (mm)",leftBox,row++,2);AddSpanning(table,statusLabel,row++);
   var accept=TemplateEditorForm.CreateButton(print?"Yazdır":"PDF kaydet",(_,_)=>Accept(print),true);accept.Name="AcceptPrint";var cancel=TemplateEditorForm.CreateButton("Vazgeç",(_,_)=>DialogResult=DialogResult.Cancel);
   var actions=new FlowLayoutPanel{FlowDirection=FlowDirection.RightToLeft,AutoSize=true,Dock=DockStyle.Fill};actions.Controls.Add(cancel);actions.Controls.Add(accept);AddSpanning(table,actions,row);
-  Controls.Add(table);AcceptButton=accept;CancelButton=cancel;Layout=layout;ShowLayout(layout);}
+  Controls.Add(table);AcceptButton=accept;CancelButton=cancel;SelectedLayout=layout;ShowLayout(layout);}
  internal string SelectedPrinter=>printerBox.SelectedItem as string;
  internal int Copies=>(int)copiesBox.Value; internal string PageRange=>pageRangeBox.Text.Trim();
  /// <summary>
@@ -111,7 +110,7 @@ internal sealed class PrintDialogForm : Form { private readonly ComboBox paperBo
  /// InvalidDataException for bad margins, which shows in the status label and keeps the dialog
  /// open.
  /// </summary>
- private void Accept(bool commit){try{var created=new PageLayout((string)paperBox.SelectedItem,orientationBox.SelectedIndex==1,(double)topBox.Value,(double)rightBox.Value,(double)bottomBox.Value,(double)leftBox.Value);if(commit){if(string.IsNullOrEmpty(SelectedPrinter))throw new InvalidDataException("Bir yazıcı seçin.");if(!IsValidPageRange(PageRange))throw new InvalidDataException("Sayfa aralığını kontrol edin. Örnek 1-3,5");}Layout=created;DialogResult=DialogResult.OK;}catch(InvalidDataException ex){statusLabel.Text=ex.Message;}}
+ private void Accept(bool commit){try{var created=new PageLayout((string)paperBox.SelectedItem,orientationBox.SelectedIndex==1,(double)topBox.Value,(double)rightBox.Value,(double)bottomBox.Value,(double)leftBox.Value);if(commit){if(string.IsNullOrEmpty(SelectedPrinter))throw new InvalidDataException("Bir yazıcı seçin.");if(!IsValidPageRange(PageRange))throw new InvalidDataException("Sayfa aralığını kontrol edin. Örnek 1-3,5");}SelectedLayout=created;DialogResult=DialogResult.OK;}catch(InvalidDataException ex){statusLabel.Text=ex.Message;}}
  /// <summary>
  /// An empty range means all pages. Each comma-separated part is a page number of 1 or more, or a
  /// range "a-b" with b &gt;= a. For example, "1-3,5" passes and "3-1" fails.

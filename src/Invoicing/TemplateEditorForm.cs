@@ -67,7 +67,7 @@ internal sealed partial class TemplateEditorForm : Form
 
     internal TemplateEditorForm(string dataDirectory = null, string startupPath = null, Installation installation = null)
     {
-        string root = dataDirectory ?? ProfileStore.DefaultProfile;
+        string root = dataDirectory ?? AppPaths.EditorDataFolder;
         this.dataDirectory = root;
         this.startupPath = startupPath;
         this.installation = installation ?? new Installation(root, "Norremex.DradeVio.Installation.v1");
@@ -442,10 +442,10 @@ internal sealed partial class TemplateEditorForm : Form
                     if (print)
                     {
                         SetStatus("");
-                        await previewer.PrintAsync(dialog.Layout, dialog.SelectedPrinter, dialog.Copies, dialog.PageRange);
+                        await previewer.PrintAsync(dialog.SelectedLayout, dialog.SelectedPrinter, dialog.Copies, dialog.PageRange);
                         SetStatus("Belge yazıcıya gönderildi · " + dialog.SelectedPrinter);
                     }
-                    else await ExportPdfAsync(dialog.Layout);
+                    else await ExportPdfAsync(dialog.SelectedLayout);
                 }
             }
             catch (Exception ex) { ShowError(ex); }
@@ -910,7 +910,7 @@ internal sealed partial class TemplateEditorForm : Form
     {
         diagnosticVersion++;diagnostic=problem;diagnosticBytes=bytes;diagnosticFromDraft=fromDraft;
         problemsTab.Text="XSLT Hataları (1)";problemTitle.Text=problem.StageDescription;problemTitle.ForeColor=Color.Firebrick;
-        string portable=problem.FormatMessage(location);problemLocation.Text=string.IsNullOrEmpty(portable)?source:source+" · "+portable;
+        string position=problem.FormatMessage(location);problemLocation.Text=string.IsNullOrEmpty(position)?source:source+" · "+position;
         problemText.Text=problem.Message;goToProblemButton.Enabled=CanGoToProblem();copyProblemButton.Enabled=true;
         if(!fromDraft&&!HasCodeDraft && documentTabs.SelectedTab==previewTab) documentTabs.SelectedTab=problemsTab;
     }

@@ -49,7 +49,7 @@ namespace App.Invoicing
         internal WebViewPreviewer(WebView2 webView, string runtimeFolder = null)
         {
             this.webView = webView;
-            this.runtimeFolder = runtimeFolder ?? ProfileStore.DefaultProfile;
+            this.runtimeFolder = runtimeFolder ?? AppPaths.EditorDataFolder;
         }
         internal bool IsReady
         {

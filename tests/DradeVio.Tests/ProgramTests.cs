@@ -176,7 +176,7 @@ namespace DradeVio.Tests
                 Find<ComboBox>(dialog, "PaperSize").SelectedItem = "A5";
                 accept.PerformClick();
                 Assert.Equal(DialogResult.OK, dialog.DialogResult);
-                Assert.Equal("A5", dialog.Layout.PaperName);
+                Assert.Equal("A5", dialog.SelectedLayout.PaperName);
                 Assert.Equal("1-3,5", dialog.PageRange);
             }
         }
