@@ -101,9 +101,9 @@ namespace App.Invoicing
             // outside a thead.
             return parameters
                 .Select((XElement parameter) => (Parameter: parameter, Cells: conditions["$" + (string)parameter.Attribute("name")].SelectMany((XElement condition) => condition.Elements()).Where(IsCell).ToArray()))
-                .Select(entry => (Entry: entry, Header: entry.Cells.FirstOrDefault(IsInsideThead)))
-                .Where(pair => pair.Header != null && !string.IsNullOrWhiteSpace(pair.Header.Value) && pair.Entry.Cells.Any((XElement cell) => !IsInsideThead(cell)))
-                .Select(pair => new ColumnInfo(pair.Entry.Parameter, pair.Header.Value.Trim()))
+                .Select(entry => (entry.Parameter, entry.Cells, Header: entry.Cells.FirstOrDefault(IsInsideThead)))
+                .Where(entry => entry.Header != null && !string.IsNullOrWhiteSpace(entry.Header.Value) && entry.Cells.Any((XElement cell) => !IsInsideThead(cell)))
+                .Select(entry => new ColumnInfo(entry.Parameter, entry.Header.Value.Trim()))
                 .ToArray();
         }
 
